@@ -28,6 +28,8 @@ using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
+using IssuerAndSerialNumber = Org.BouncyCastle.Asn1.Cms.IssuerAndSerialNumber;
+using SignedData = Org.BouncyCastle.Asn1.Cms.SignedData;
 using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
@@ -67,7 +69,7 @@ namespace MiriVo.Pki
                 return Sign(rawData, certificate, options.Detached, options.IncludeChain);
 
             // CAdES-T/LT/LTA need a timestamp; old "+ Timestamp" flag config upgrades BES to T.
-            if ((level == ades.AdesLevel.None || level == ades.AdesLevel.BES) && hasTsa)
+            if ((level == ades.AdesLevel.None || level == ades.AdesLevel.BB) && hasTsa)
                 level = ades.AdesLevel.BT;
             // After the upgrade above, this fires only for levels that need a timestamp while
             // hasTsa is false, for example B-T requested without a URL.
@@ -154,7 +156,7 @@ namespace MiriVo.Pki
                 ? new Org.BouncyCastle.Asn1.Cms.ContentInfo(PkcsObjectIdentifiers.Data, null)
                 : new Org.BouncyCastle.Asn1.Cms.ContentInfo(PkcsObjectIdentifiers.Data, new BerOctetString(rawData));
 
-            var collectionStore = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(certList));
+            var collectionStore = Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(certList);
 
             var digestAlgorithmsVec = new Asn1EncodableVector();
             digestAlgorithmsVec.Add(digestAlg);

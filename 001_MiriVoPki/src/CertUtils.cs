@@ -10,6 +10,7 @@
  */
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using ZalvaRia.Models;
 
 namespace MiriVo.Pki
 {

@@ -26,7 +26,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
-using ValraNorV2.Signing.Lib.Lib.AtrustLibs.Utils.Logging;
+using MiriVo.Pki;
 using ContentInfo = Org.BouncyCastle.Asn1.Cms.ContentInfo;
 using SignerInfo = Org.BouncyCastle.Asn1.Cms.SignerInfo;
 using SignedData = Org.BouncyCastle.Asn1.Cms.SignedData;
@@ -244,14 +244,14 @@ namespace MiriVo.Pki
 
                 // Only certificates embedded in the blob are searched. A signer whose certificate
                 // is not embedded is never checked.
-                IX509Store certs = signedData.GetCertificates("Collection");
+                var certs = signedData.GetCertificates();
 
                 // One signer that verifies is enough to return true. Signers without a matching
                 // embedded certificate are skipped, and a blob with no signers falls through to
                 // false.
                 foreach (SignerInformation signer in signedData.GetSignerInfos().GetSigners())
                 {
-                    ICollection certCollection = certs.GetMatches(signer.SignerID);
+                    ICollection certCollection = certs.EnumerateMatches(signer.SignerID).ToList();
                     IEnumerator certEnumerator = certCollection.GetEnumerator();
 
                     if (certEnumerator.MoveNext())
@@ -310,7 +310,7 @@ namespace MiriVo.Pki
                     }
                 }
                 // --- CERTIFICATE RETRIEVAL ---
-                IX509Store certs = signedData.GetCertificates("Collection");
+                var certs = signedData.GetCertificates();
 
                 // --- SIGNATURE VERIFICATION ---
                 // This step verifies the Signature Value, the Message Digest attribute (which now contains the hash of the EXTRACTED ATTACHED DATA), 
@@ -319,7 +319,7 @@ namespace MiriVo.Pki
                 {
                     // As in VerifyCms, only the first embedded certificate matching the signer's
                     // issuer and serial is tried.
-                    ICollection certCollection = certs.GetMatches(signer.SignerID);
+                    ICollection certCollection = certs.EnumerateMatches(signer.SignerID).ToList();
                     IEnumerator certEnumerator = certCollection.GetEnumerator();
 
                     if (certEnumerator.MoveNext())

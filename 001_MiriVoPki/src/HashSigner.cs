@@ -20,7 +20,7 @@ using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Net.Pkcs11Interop.HighLevelAPI;
-using ValraNorV2.Signing.Lib.Lib.AtrustLibs.Utils.Logging;
+using MiriVo.Pki;
 using System.IO;
 using Org.BouncyCastle.Asn1.Utilities;
 using Net.Pkcs11Interop.HighLevelAPI80;

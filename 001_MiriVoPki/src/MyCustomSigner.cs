@@ -21,6 +21,8 @@ namespace MiriVo.Pki
         public void Init(bool forSigning, ICipherParameters parameters) { }
         public void Update(byte input) { }
         public void BlockUpdate(byte[] input, int inOff, int length) { }
+        public void BlockUpdate(ReadOnlySpan<byte> input) { }
+        public int GetMaxSignatureSize() => _signature.Length;
         public byte[] GenerateSignature() => _signature;
         public bool VerifySignature(byte[] signature) => true;
         public void Reset() { }

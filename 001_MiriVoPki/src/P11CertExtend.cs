@@ -25,13 +25,11 @@ using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Crypto;
-using Pkcs11Interop;
-using Pkcs11Interop.Common;
-using Pkcs11Interop.X509Store;
+using Net.Pkcs11Interop.HighLevelAPI;
+using Net.Pkcs11Interop.Common;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.X509.Store;
-using ThePdf;
 namespace MiriVo.Pki
 {
     /// <summary>

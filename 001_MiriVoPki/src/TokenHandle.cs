@@ -10,7 +10,6 @@
  */
 using MiriVo.Pki.cert;
 using MiriVo.Pki.Security;
-using MiriVo.Pki.TestConsole;
 using Microsoft.Win32;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;

@@ -7,9 +7,7 @@
  * DocSignerDetail and DocVerifyResult only carry data, holding the outcome for each signer and the
  * overall outcome of checking a signed PDF.
  */
-using CertGenerator;
-using CertGenerator.Models;
-using Pkcs11Interop;
+using Net.Pkcs11Interop.HighLevelAPI;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -223,7 +223,7 @@ public static class VerifyService
                         {
                             // The TSA certificate is the first certificate in the token matching
                             // the token's SignerID; if none matches, TsaCertificateRaw stays null.
-                            var matches = info.GetCertificates("Collection").GetMatches(info.SignerID);
+                            var matches = info.GetCertificates().EnumerateMatches(info.SignerID);
                             foreach (var c in matches) { embeddedTsaCert = ((X509Certificate)c).GetEncoded(); break; }
                         }
                         catch { }
@@ -508,7 +508,7 @@ public static class VerifyService
         contentStream?.Drain();
 
         var signerInfos = parser.GetSignerInfos();
-        var certStore = parser.GetCertificates("Collection");
+        var certStore = parser.GetCertificates();
         var signers = new List<DocSignerDetail>();
 
         foreach (SignerInformation signer in signerInfos.GetSigners())
@@ -516,7 +516,7 @@ public static class VerifyService
             // The signer's certificate is looked up among the certificates embedded in the CMS by
             // SignerID and the first match is used; with no match, sigMatch is false, CertExpired
             // is false and the name fields fall back to "Unknown" or empty.
-            var matches = certStore.GetMatches(signer.SignerID);
+            var matches = certStore.EnumerateMatches(signer.SignerID);
             X509Certificate? bcCert = null;
             foreach (var match in matches)
             {
@@ -537,7 +537,7 @@ public static class VerifyService
             // DateTime.UtcNow, so SignedAt then shows the moment of verification.
             try
             {
-                var st = signer.SignedAttributes?.Get(Org.BouncyCastle.Asn1.Cms.CmsAttributes.SigningTime);
+                var st = signer.SignedAttributes?[Org.BouncyCastle.Asn1.Cms.CmsAttributes.SigningTime];
                 if (st != null)
                 {
                     try
@@ -599,8 +599,8 @@ public static class VerifyService
                 CertValid = certValid,
                 CertExpired = dnCert != null && DateTime.UtcNow > dnCert.NotAfter,
                 RawCert = dnCert?.RawData,
-                HashAlgorithm = NormalizeHashAlgorithm(signer.DigestAlgorithmID?.ObjectID?.Id),
-                IsWeakAlgorithm = IsWeakHash(NormalizeHashAlgorithm(signer.DigestAlgorithmID?.ObjectID?.Id)),
+                HashAlgorithm = NormalizeHashAlgorithm(signer.DigestAlgorithmID?.Algorithm?.Id),
+                IsWeakAlgorithm = IsWeakHash(NormalizeHashAlgorithm(signer.DigestAlgorithmID?.Algorithm?.Id)),
                 SignatureAlgorithmOid = signer.EncryptionAlgOid,
                 SignatureAlgorithm = SignatureAlgorithms.Describe(signer.EncryptionAlgOid),
                 SignatureFormat = "CMS/PKCS#7",
@@ -702,7 +702,7 @@ public static class VerifyService
             byte[]? tsaCertRaw = null;
             try
             {
-                foreach (var c in tst.GetCertificates("Collection").GetMatches(tst.SignerID))
+                foreach (var c in tst.GetCertificates().EnumerateMatches(tst.SignerID))
                 {
                     tsaCertRaw = ((X509Certificate)c).GetEncoded();
                     break;

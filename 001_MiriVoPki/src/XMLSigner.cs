@@ -68,13 +68,13 @@ namespace MiriVo.Pki
 
             var level = AdesLevels.Parse(options.XadesLevel);
             var wantTs = options.EnableTimeStamp && !string.IsNullOrWhiteSpace(options.TsaUrl);
-            if (wantTs && level is AdesLevel.B or AdesLevel.BT) level = AdesLevel.BT;
+            if (wantTs && level is AdesLevel.BB or AdesLevel.BT) level = AdesLevel.BT;
             if (AdesLevels.NeedsTimestamp(level) && !wantTs)
                 throw new InvalidOperationException(
                     "XAdES-" + AdesLevels.Name(level) + " cần dấu thời gian: hãy bật \"Timestamp (TSA)\" và nhập địa chỉ máy chủ TSA, hoặc chọn mức XAdES-B-B.");
 
             // BT (và >=): SignedProperties + Reference them vao.
-            bool addSpRef = level != AdesLevel.B;
+            bool addSpRef = level != AdesLevel.BB;
             string spId = "SignedProperties-" + sigId;
             XmlDocument? auxForSp = null;
             if (addSpRef)

@@ -47,7 +47,7 @@ namespace MiriVo.Pki.pdf
             try
             {
                 AcroFields fields = reader.AcroFields;
-                List<string> names = fields.GetSignatureNames();
+                List<string> names = fields.GetSignatureNames().ToList();
                 if (names.Count == 0)
                     throw new InvalidOperationException("Tài liệu chưa có chữ ký để bổ sung dữ liệu LTV.");
 
@@ -72,13 +72,13 @@ namespace MiriVo.Pki.pdf
                         // Chứng thư của TSA nằm trong token: đưa vào tập dựng chuỗi và thêm
                         // chứng thư ký token vào danh sách cần xác minh.
                         List<X509Certificate> stampCerts =
-                            ((IEnumerable)pk.TimeStampToken.GetCertificates("Collection").GetMatches(null))
+                            ((IEnumerable)pk.TimeStampToken.GetCertificates().EnumerateMatches(null))
                             .Cast<X509Certificate>().ToList();
                         pool.AddRange(stampCerts);
                         // Matching on SignerID selects the certificate that signed the token; if
                         // none matches, the token's certificates are still added to the pool, but
                         // none is checked for revocation.
-                        X509Certificate stampSigner = ((IEnumerable)pk.TimeStampToken.GetCertificates("Collection").GetMatches(pk.TimeStampToken.SignerID))
+                        X509Certificate stampSigner = ((IEnumerable)pk.TimeStampToken.GetCertificates().EnumerateMatches(pk.TimeStampToken.SignerID))
                             .Cast<X509Certificate>().FirstOrDefault();
                         if (stampSigner != null)
                             own.Add(stampSigner);
