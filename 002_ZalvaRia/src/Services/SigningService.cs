@@ -332,9 +332,9 @@ namespace ZalvaRia.Services
         {
             try
             {
-                // includeSignersDetail is true so that Signers is filled for MapVerifyResult to
+                // validateCertificateChain is true so that Signers carry the chain checks for MapVerifyResult to
                 // copy.
-                var result = VerifyService.VerifyPdf(base64Data, includeSignersDetail: true);
+                var result = VerifyService.VerifyPdf(base64Data, validateCertificateChain: true);
                 return MapVerifyResult(result, "pdf");
             }
             catch (Exception ex)
@@ -353,7 +353,7 @@ namespace ZalvaRia.Services
         {
             try
             {
-                var result = VerifyService.VerifyXml(base64Data, includeSignersDetail: true);
+                var result = VerifyService.VerifyXml(base64Data, validateCertificateChain: true);
                 return MapVerifyResult(result, "xml");
             }
             catch (Exception ex)
@@ -370,7 +370,7 @@ namespace ZalvaRia.Services
         {
             try
             {
-                var result = VerifyService.VerifyCms(base64Data, includeSignersDetail: true);
+                var result = VerifyService.VerifyCms(base64Data, validateCertificateChain: true);
                 return MapVerifyResult(result, "cms");
             }
             catch (Exception ex)

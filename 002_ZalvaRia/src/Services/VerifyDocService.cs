@@ -507,7 +507,7 @@ public static class VerifyDocService
             if (tbsSeq.HasData)
             {
                 var tag = tbsSeq.PeekTag();
-                if (tag.TagClass == TagClass.Universal && (tag.TagValue == (int)UniversalTagNumber.UTCTime ||
+                if (tag.TagClass == TagClass.Universal && (tag.TagValue == (int)UniversalTagNumber.UtcTime ||
                     tag.TagValue == (int)UniversalTagNumber.GeneralizedTime))
                 {
                     tbsSeq.ReadEncodedValue(); // nextUpdate
