@@ -16,10 +16,11 @@ public sealed class ServiceProcess : IDisposable
 
     public ServiceProcess() : this(new Dictionary<string, string>()) { }
 
-    public ServiceProcess(IDictionary<string, string> env, bool waitForStart = true)
+    public ServiceProcess(IDictionary<string, string> env, bool waitForStart = true, Action<string>? beforeStart = null)
     {
         Home = Directory.CreateTempSubdirectory("mirivo-home-").FullName;
         Directory.CreateDirectory(Path.Combine(Home, "MiriVo"));
+        beforeStart?.Invoke(Home);
         Port = FreePort();
         File.WriteAllText(Path.Combine(Home, "MiriVo", "port-config.json"), "{\"port\":" + Port + "}");
         var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ZalvaRia.dll"))
@@ -36,7 +37,7 @@ public sealed class ServiceProcess : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}"), Timeout = TimeSpan.FromSeconds(100) };
-        if (waitForStart) WaitUntilListening();
+        if (waitForStart || beforeStart != null) WaitUntilListening();
     }
 
     public string Output { get { lock (_output) return _output.ToString(); } }

@@ -21,8 +21,7 @@ namespace MiriVo.Pki
 
         public static void ValidateCertificateId(X509Certificate issuerCert, X509Certificate cert, CertificateID id)
         {
-            var expected = new CertificateID(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new Org.BouncyCastle.Asn1.DerObjectIdentifier(id.HashAlgOid)), issuerCert, cert.SerialNumber);
-            if (!expected.Equals(id))
+            if (!id.SerialNumber.Equals(cert.SerialNumber) || !id.MatchesIssuer(issuerCert))
                 throw new CertificateException("OCSP certificate id does not match the certificate " + cert.SerialNumber.ToString(16));
         }
     }
