@@ -79,6 +79,17 @@ subjectKeyIdentifier = hash
 authorityKeyIdentifier = keyid
 authorityInfoAccess = OCSP;URI:http://$PKI_HOST:$OCSP_PORT,caIssuers;URI:http://$PKI_HOST:$HTTP_PORT/ca.crt
 crlDistributionPoints = URI:http://$PKI_HOST:$HTTP_PORT/ca.crl
+[inter_ext]
+basicConstraints = critical,CA:true,pathlen:0
+keyUsage = critical,keyCertSign,cRLSign
+subjectKeyIdentifier = hash
+authorityKeyIdentifier = keyid
+authorityInfoAccess = caIssuers;URI:http://$PKI_HOST:$HTTP_PORT/ca.crt
+[chain_signer_ext]
+basicConstraints = CA:false
+keyUsage = critical,digitalSignature,nonRepudiation
+authorityKeyIdentifier = keyid
+authorityInfoAccess = caIssuers;URI:http://$PKI_HOST:$HTTP_PORT/inter.crt
 [ocsp_ext]
 basicConstraints = CA:false
 keyUsage = critical,digitalSignature
@@ -100,6 +111,12 @@ issue signer "MiriVo Test Signer" signer_ext
 issue revoked "MiriVo Revoked Signer" signer_ext
 issue ocsp "MiriVo Test OCSP" ocsp_ext
 issue tsa "MiriVo Test TSA" tsa_ext
+issue inter "MiriVo Test Issuing CA" inter_ext
+# A signer under the issuing CA, whose certificate this machine does not hold: chain repair fetches it by AIA.
+ossl req -new -newkey rsa:2048 -nodes -keyout chain.key -out chain.csr -subj "/CN=MiriVo Chain Signer/O=MiriVo Test"
+ossl x509 -req -in chain.csr -CA inter.crt -CAkey inter.key -set_serial 0x5A5A -days 825 -sha256 -extfile ca.cnf -extensions chain_signer_ext -out chain.crt
+openssl pkcs12 -export -in chain.crt -inkey chain.key -out chain.p12 -passout pass: -name "MiriVo Chain Signer"
+openssl x509 -in inter.crt -outform DER -out www/inter.crt
 ossl ca -config ca.cnf -revoke revoked.crt -crl_reason keyCompromise
 ossl ca -config ca.cnf -gencrl -out ca.crl.pem
 openssl crl -in ca.crl.pem -outform DER -out www/ca.crl
@@ -150,6 +167,7 @@ MIRIVO_HOSTS_DIR=$DIR
 MIRIVO_TSA_URL=http://$PKI_HOST:$TSA_PORT
 MIRIVO_OCSP_URL=http://$PKI_HOST:$OCSP_PORT
 MIRIVO_CA_URL=http://$PKI_HOST:$HTTP_PORT/ca.crt
+MIRIVO_ROOT_CA_BASE_URL=http://$PKI_HOST:$HTTP_PORT
 MIRIVO_SIGNER_SERIAL=$(openssl x509 -in signer.crt -noout -serial | cut -d= -f2)
 MIRIVO_TOKEN_SERIAL=$TOKEN_SERIAL
 MIRIVO_TOKEN_LIBRARY=libsofthsm2

@@ -12,6 +12,7 @@ public static class Hosts
         .Where(l => l.Contains('=')).ToDictionary(l => l[..l.IndexOf('=')], l => l[(l.IndexOf('=') + 1)..]);
 
     public static string Get(string key) => Env[key];
+    public static IReadOnlyDictionary<string, string> All => Env;
     public static byte[] Bytes(string file) => File.ReadAllBytes(Path.Combine(Dir, file));
     public static X509Certificate2 Signer() => X509CertificateLoader.LoadPkcs12(Bytes("signer.p12"), "", X509KeyStorageFlags.Exportable);
 
@@ -29,13 +30,17 @@ public sealed class ServiceFixture : IDisposable
 
     public ServiceFixture()
     {
-        Service = new ServiceProcess(new Dictionary<string, string> { ["MIRIVO_ENABLE_SIGNING_API"] = "true" }, waitForStart: false, beforeStart: home =>
+        var env = new Dictionary<string, string>(Hosts.All) { ["MIRIVO_ENABLE_SIGNING_API"] = "true" };
+        Service = new ServiceProcess(env, waitForStart: false, beforeStart: home =>
         {
             // The .NET user store on Linux keeps each certificate as <thumbprint>.pfx.
             var my = Path.Combine(home, ".dotnet", "corefx", "cryptography", "x509stores", "my");
             Directory.CreateDirectory(my);
-            var signer = Hosts.Signer();
-            File.WriteAllBytes(Path.Combine(my, signer.Thumbprint + ".pfx"), signer.Export(X509ContentType.Pkcs12));
+            foreach (var p12 in new[] { "signer.p12", "chain.p12" })
+            {
+                var cert = X509CertificateLoader.LoadPkcs12(Hosts.Bytes(p12), "", X509KeyStorageFlags.Exportable);
+                File.WriteAllBytes(Path.Combine(my, cert.Thumbprint + ".pfx"), cert.Export(X509ContentType.Pkcs12));
+            }
         });
     }
 

@@ -19,7 +19,7 @@ public class ChainFixService
 
     private const string OidAIA = "1.3.6.1.5.5.7.1.1";       // Authority Information Access
     private const string OidCaIssuers = "1.3.6.1.5.5.7.48.2"; // CA Issuers
-    private const string RootCaGovVnBase = "https://rootca.gov.vn";
+    private static readonly string RootCaGovVnBase = Environment.GetEnvironmentVariable("MIRIVO_ROOT_CA_BASE_URL") ?? "https://rootca.gov.vn";
     private const int DownloadTimeoutSec = 15;
 
     public async Task<ChainFixResponse> FixChainAsync(X509Certificate2 cert)
