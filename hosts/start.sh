@@ -31,8 +31,12 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 
-# Stop servers of an earlier run.
+# Stop servers of an earlier run, wherever it was started from.
 if [ -f "$DIR/pids" ]; then xargs -r kill < "$DIR/pids" 2>/dev/null || true; fi
+pkill -f "http.server $HTTP_PORT " 2>/dev/null || true
+pkill -f "openssl ocsp -index .* -port $OCSP_PORT " 2>/dev/null || true
+pkill -f "tsa_server.py $PKI_ADDR $TSA_PORT " 2>/dev/null || true
+sleep 0.5
 rm -rf "$DIR" && mkdir -p "$DIR/www" "$DIR/ca/newcerts"
 cd "$DIR"
 
