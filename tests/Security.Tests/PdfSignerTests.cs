@@ -1,0 +1,46 @@
+using System.Net.Http.Json;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using MiriVo.Pki;
+
+namespace Security.Tests;
+
+// The project's PDF signer on this machine: the certificate and key on the SoftHSM2 token, the
+// user PIN handed in as the caller would, the stamp drawn through the pdfitool stand-in.
+[Collection("service")]
+public class PdfSignerTests(ServiceFixture fixture)
+{
+    private static TkCert TokenSigner()
+    {
+        var tk = CertUtils.GetP11Certificates().First(c => new X509Certificate2(c.cert).SerialNumber == Hosts.Get("MIRIVO_SIGNER_SERIAL"));
+        var pin = new SecureString();
+        foreach (var ch in Hosts.Get("MIRIVO_TOKEN_PIN")) pin.AppendChar(ch);
+        tk.tkPinSecure = pin;
+        return tk;
+    }
+
+    [Theory]
+    [InlineData(true, "Description")]
+    [InlineData(true, "Name and Description")]
+    [InlineData(false, "Description")]
+    public async Task Signs_a_pdf_visibly_or_invisibly_and_the_service_verifies_it(bool visible, string stamp)
+    {
+        var tk = TokenSigner();
+        var cert = new X509Certificate2(tk.cert);
+        var chain = new[] { new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData) };
+        var ap = new PDFSignatureAP { Visible = visible, SigReason = "Approved", SigLocation = "Hanoi", SignStampType = stamp, FontSize = 9, NameFromDigitalCertificate = true };
+        var signed = new PDFSigner().Sign(TestFiles.Pdf("Contract"), ap, new List<int> { 1 }, cert, chain, tk, false, false);
+        Assert.NotNull(signed);
+
+        var reader = new iTextSharp.text.pdf.PdfReader(signed);
+        var name = reader.AcroFields.GetSignatureNames().Single();
+        var widget = reader.AcroFields.GetFieldPositions(name);
+        Assert.Equal(visible, widget[3] - widget[1] > 0);
+
+        var body = await (await fixture.Client.PostAsJsonAsync("/", new { Type = "verifyPdf", Data = Convert.ToBase64String(signed) })).Content.ReadFromJsonAsync<JsonElement>();
+        var signer = body.GetProperty("signers")[0];
+        Assert.True(signer.GetProperty("integrityOk").GetBoolean());
+        Assert.Equal("Approved", signer.GetProperty("reason").GetString());
+    }
+}
