@@ -44,3 +44,17 @@ public class PdfSignerTests(ServiceFixture fixture)
         Assert.Equal("Approved", signer.GetProperty("reason").GetString());
     }
 }
+
+public class PadesLtvTests
+{
+    [Fact]
+    public void Ltv_adds_a_dss_with_the_revocation_answers_and_keeps_the_signature_valid()
+    {
+        var ltv = new PdfLtvEnabling().enableLtv(TestFiles.SignedPdf(false));
+        var reader = new iTextSharp.text.pdf.PdfReader(ltv);
+        var dss = reader.Catalog.GetAsDict(new iTextSharp.text.pdf.PdfName("DSS"));
+        Assert.NotNull(dss);
+        Assert.True(dss.GetAsArray(new iTextSharp.text.pdf.PdfName("OCSPs")).Size > 0 || dss.GetAsArray(new iTextSharp.text.pdf.PdfName("CRLs")).Size > 0);
+        Assert.True(reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames()[0]).Verify());
+    }
+}
