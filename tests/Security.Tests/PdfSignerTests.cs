@@ -58,3 +58,16 @@ public class PadesLtvTests
         Assert.True(reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames()[0]).Verify());
     }
 }
+
+public class PadesLtaTests
+{
+    [Fact]
+    public void Document_timestamp_is_added_and_read_back_as_one()
+    {
+        var tsa = new pdfitool.text.pdf.security.TSAClientBouncyCastle(Hosts.Get("MIRIVO_TSA_URL"), null, null, 16384, "SHA-256");
+        var stamped = MiriVo.Pki.pdf.PadesBaseline.AddDocumentTimestamp(TestFiles.SignedPdf(false), tsa);
+        var result = VerifyService.VerifyPdf(Convert.ToBase64String(stamped), true);
+        Assert.Contains(result.Signers, s => s.IsDocumentTimestamp && s.Name == "MiriVo Test TSA");
+        Assert.Contains(result.Signers, s => !s.IsDocumentTimestamp && s.IntegrityOk);
+    }
+}
