@@ -5,7 +5,6 @@
  * turns them into iTextSharp's own before the signature is written. The names that iTextSharp
  * lacks (the PAdES /DSS names, PdfPKCS7.IsTsp, PdfStamper.MarkUsed) are added as extensions.
  */
-using System.Runtime.CompilerServices;
 using ITextPdf = iTextSharp.text.pdf;
 
 namespace pdfitool.text.pdf
@@ -166,13 +165,13 @@ namespace pdfitool.text.pdf
 
         extension(ITextPdf.PdfPkcs7 pkcs7)
         {
-            /// <summary>True for a document timestamp (/SubFilter /ETSI.RFC3161): the CMS is a timestamp token.</summary>
-            public bool IsTsp => DocumentTimestamps.TryGetValue(pkcs7, out _);
+            /// <summary>
+            /// True for a document timestamp (/SubFilter /ETSI.RFC3161): its CMS is a timestamp
+            /// token, signed by a certificate whose only purpose is time-stamping.
+            /// </summary>
+            public bool IsTsp => pkcs7.SigningCertificate?.GetExtendedKeyUsage()?.Any(oid => oid.Id == "1.3.6.1.5.5.7.3.8") == true;
 
             public string DigestAlgorithmOid => Org.BouncyCastle.Security.DigestUtilities.GetObjectIdentifier(pkcs7.GetHashAlgorithm())?.Id;
         }
-
-        /// <summary>The signatures that VerifySignature read from a document timestamp.</summary>
-        internal static readonly ConditionalWeakTable<ITextPdf.PdfPkcs7, object> DocumentTimestamps = new();
     }
 }

@@ -69,5 +69,8 @@ public class PadesLtaTests
         var result = VerifyService.VerifyPdf(Convert.ToBase64String(stamped), true);
         Assert.Contains(result.Signers, s => s.IsDocumentTimestamp && s.Name == "MiriVo Test TSA");
         Assert.Contains(result.Signers, s => !s.IsDocumentTimestamp && s.IntegrityOk);
+        // LTV over the stamped file asks revocation data for the signer, not for the timestamp.
+        var ltv = new PdfLtvEnabling().enableLtv(stamped);
+        Assert.NotNull(new iTextSharp.text.pdf.PdfReader(ltv).Catalog.GetAsDict(new iTextSharp.text.pdf.PdfName("DSS")));
     }
 }
