@@ -88,7 +88,7 @@ public sealed class VerifyDocController : ControllerBase
     {
         if (file == null || file.Length == 0)
             return Ok(new DocVerifyReport { Status = 0, Message = "Không có file để kiểm tra.", DocType = docType });
-        return Ok(VerifyDocService.VerifyDocDetailed(await ReadAsync(file), docType ?? "pdf", file.FileName));
+        return Ok(VerifyDocService.VerifyDocDetailed(await ToolsController.ReadAllBytesAsync(file, HttpContext.RequestAborted), docType ?? "pdf", file.FileName));
     }
 
     [HttpPost("verify-cert-detail")]
@@ -97,13 +97,6 @@ public sealed class VerifyDocController : ControllerBase
     {
         if (file == null || file.Length == 0)
             return Ok(new CertVerifyReport { Status = 0, Message = "Không có file để kiểm tra." });
-        return Ok(await VerifyDocService.VerifyCertDetailedAsync(await ReadAsync(file), method ?? "both"));
-    }
-
-    private static async Task<byte[]> ReadAsync(IFormFile file)
-    {
-        await using var ms = new MemoryStream();
-        await file.CopyToAsync(ms);
-        return ms.ToArray();
+        return Ok(await VerifyDocService.VerifyCertDetailedAsync(await ToolsController.ReadAllBytesAsync(file, HttpContext.RequestAborted), method ?? "both"));
     }
 }

@@ -130,7 +130,7 @@ public sealed class ToolsController : ControllerBase
         return Ok(ValidationV2Service.ListTrustStore());
     }
 
-    private static async Task<byte[]> ReadAllBytesAsync(IFormFile file, CancellationToken cancellationToken)
+    internal static async Task<byte[]> ReadAllBytesAsync(IFormFile file, CancellationToken cancellationToken)
     {
         await using var ms = new MemoryStream();
         await file.CopyToAsync(ms, cancellationToken);

@@ -21,9 +21,9 @@ namespace ZalvaRia.Services
             var head = Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 1024));
             if (head.Contains("%PDF-")) return FromDocument(VerifyService.VerifyPdf(Convert.ToBase64String(bytes), true), "PAdES", bytes, fileName);
             if (head.TrimStart('\uFEFF', ' ', '\r', '\n', '\t').StartsWith("<")) return FromDocument(VerifyService.VerifyXml(Convert.ToBase64String(bytes), true), "XAdES", bytes, fileName);
-            if (VerifyDocService.ParseCertBytes(bytes).Count > 0 && !LooksLikeSignedData(bytes))
-                return await ValidateCertificateFileAsync(bytes, fileName, cancellationToken);
             if (LooksLikeSignedData(bytes)) return FromDocument(VerifyService.VerifyCms(Convert.ToBase64String(bytes), true), "CAdES", bytes, fileName);
+            if (VerifyDocService.ParseCertBytes(bytes).Count > 0)
+                return await ValidateCertificateFileAsync(bytes, fileName, cancellationToken);
 
             var unsupported = NewReport(bytes, fileName);
             unsupported.Overall = Conclusion(ValidationStates.UnsupportedFormat, "UNSUPPORTED_FORMAT", "Định dạng tệp không được hỗ trợ",
