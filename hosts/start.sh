@@ -6,7 +6,7 @@
 #   and the TSA stand-in in stubs/Tsa;
 # - a SoftHSM2 token (label MiriVo) holding the signer's key and certificate, its library linked
 #   where TokenHandle's driver search looks (/usr/lib);
-# - the test CA in the system trust store.
+# - the test CA in the system trust store, the test signers in the user's .NET certificate store.
 # Everything it makes lives in MIRIVO_HOSTS_DIR (default .hosts), with hosts.env naming the results.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -33,6 +33,8 @@ fi
 
 # Stop servers of an earlier run, wherever it was started from.
 if [ -f "$DIR/pids" ]; then xargs -r kill < "$DIR/pids" 2>/dev/null || true; fi
+# Certificates an earlier run put into the user's store, whose CA this run replaces.
+if [ -f "$DIR/store-files" ]; then xargs -r rm -f < "$DIR/store-files" || true; fi
 pkill -f "http.server $HTTP_PORT " 2>/dev/null || true
 pkill -f "openssl ocsp -index .* -port $OCSP_PORT " 2>/dev/null || true
 pkill -f "tsa_server.py $PKI_ADDR $TSA_PORT " 2>/dev/null || true
@@ -149,6 +151,17 @@ echo 01 > tsaserial
 
 # The test CA is trusted by this machine, as a CA that issued a user's certificate would be.
 cp ca.crt /usr/local/share/ca-certificates/mirivo-test-ca.crt && update-ca-certificates >/dev/null 2>&1
+
+# The test signer and the chain signer in the .NET CurrentUser\My store of the user who runs this
+# (on Linux <SHA-1 thumbprint>.pfx files), the Windows certificate store's replacement on this
+# machine, so that the service started as the README says signs a hash and lists its certificates.
+MY="$HOME/.dotnet/corefx/cryptography/x509stores/my"
+mkdir -p -m 700 "$MY"
+for n in signer chain; do
+  tp=$(openssl x509 -in "$n.crt" -noout -fingerprint -sha1 | cut -d= -f2 | tr -d :)
+  openssl pkcs12 -export -in "$n.crt" -inkey "$n.key" -out "$MY/$tp.pfx" -passout pass:
+  echo "$MY/$tp.pfx" >> store-files
+done
 
 # SoftHSM2 token with the signer's key and certificate.
 LIB=/usr/lib/softhsm/libsofthsm2.so

@@ -86,3 +86,16 @@ public class SigningApiGateTests
         Assert.Equal(HttpStatusCode.OK, (await service.Client.GetAsync("/healCheck")).StatusCode);
     }
 }
+
+public class UserStoreTests
+{
+    [Fact]
+    public void Hosts_start_puts_the_test_signer_with_its_key_into_the_users_store()
+    {
+        // The README's start runs the service as this user: signHash finds its certificate here.
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        var found = store.Certificates.Find(X509FindType.FindBySerialNumber, Hosts.Get("MIRIVO_SIGNER_SERIAL"), false);
+        Assert.Contains(found, c => c.HasPrivateKey && c.Thumbprint == Hosts.Signer().Thumbprint);
+    }
+}

@@ -90,6 +90,17 @@ public class VerifyJobTests(ServiceFixture fixture)
     }
 
     [Fact]
+    public async Task Inspect_timestamp_answers_a_file_that_is_not_a_pdf_as_malformed()
+    {
+        foreach (var (bytes, name) in new[] { (TestFiles.SignedCms("not a pdf"), "signed.p7s"), (new byte[] { 1, 2, 3, 4, 5 }, "random.bin") })
+        {
+            var overall = (await Upload("inspect-timestamp", ("file", bytes, name))).GetProperty("overall");
+            Assert.Equal("MALFORMED_FILE", overall.GetProperty("state").GetString());
+            Assert.Equal("UNSUPPORTED_FORMAT", overall.GetProperty("reasonCode").GetString());
+        }
+    }
+
+    [Fact]
     public async Task Compare_certs_lists_the_differing_fields()
     {
         var diff = await Upload("compare-certs", ("fileA", Hosts.Bytes("signer.crt"), "a.crt"), ("fileB", Hosts.Bytes("revoked.crt"), "b.crt"));

@@ -97,7 +97,9 @@ namespace ZalvaRia.Services
 
         public static Task<ValidationV2Response> InspectTimestampAsync(byte[] bytes, string fileName, CancellationToken cancellationToken)
         {
-            var result = VerifyService.VerifyPdf(Convert.ToBase64String(bytes), false);
+            DocVerifyResult result;
+            try { result = VerifyService.VerifyPdf(Convert.ToBase64String(bytes), false); }
+            catch (Exception ex) { result = new DocVerifyResult { Message = ex.Message }; }
             var report = FromDocument(result, "PAdES", bytes, fileName);
             if (report.Timestamps.Count == 0 && report.Overall.State != ValidationStates.MalformedFile)
                 report.Overall = Conclusion(ValidationStates.Indeterminate, "NO_TIMESTAMP", "Không có dấu thời gian",
