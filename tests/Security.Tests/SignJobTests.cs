@@ -95,7 +95,7 @@ public class UserStoreTests
         // The README's start runs the service as this user: signHash finds its certificate here.
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
-        var found = store.Certificates.Find(X509FindType.FindBySerialNumber, Hosts.Get("MIRIVO_SIGNER_SERIAL"), false);
-        Assert.Contains(found, c => c.HasPrivateKey && c.Thumbprint == Hosts.Signer().Thumbprint);
+        using var signer = Hosts.Signer();
+        Assert.Contains(store.Certificates.Find(X509FindType.FindByThumbprint, signer.Thumbprint, false), c => c.HasPrivateKey);
     }
 }
