@@ -122,7 +122,7 @@ namespace MiriVo.Pki
             // Any value other than "end-only", null included, adds chain certificates.
             if (options.IncludeChain != "end-only")
             {
-                X509Chain chain = new X509Chain();
+                using X509Chain chain = new X509Chain();
                 // Revocation is not checked, and the result of Build is not looked at, so whatever
                 // elements it produced are used.
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
@@ -137,6 +137,7 @@ namespace MiriVo.Pki
                     if (options.IncludeChain == "whole-chain" || i < chain.ChainElements.Count - 1)
                         certList.Add(signingCertParser.ReadCertificate(chain.ChainElements[i].Certificate.RawData));
                 }
+                foreach (var el in chain.ChainElements) el.Certificate.Dispose();
             }
 
             var digestAlg = new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(NistObjectIdentifiers.IdSha256, DerNull.Instance);
@@ -194,10 +195,11 @@ namespace MiriVo.Pki
             if (level == ades.AdesLevel.LegacyC)
             {
                 // A separate chain is built for the references, again without revocation checking.
-                X509Chain chain = new X509Chain();
+                using X509Chain chain = new X509Chain();
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 chain.Build(certificate);
                 cmsBytes = InjectCadesC(cmsBytes, chain, options.IncludeRevocationRefs);
+                foreach (var el in chain.ChainElements) el.Certificate.Dispose();
             }
 
             return Convert.ToBase64String(cmsBytes);
@@ -236,16 +238,15 @@ namespace MiriVo.Pki
         private static byte[] InjectCadesC(byte[] cmsBytes, X509Chain chain, bool includeRevocation)
         {
             // One OtherCertID per chain element after the signing certificate. Each holds an
-            // explicit SHA-256 algorithm identifier, the certificate hash, and the issuer and
-            // serial.
+            // OtherHashAlgAndValue (explicit SHA-256 algorithm identifier and the certificate hash)
+            // and the issuer and serial.
             var certRefsVec = new Asn1EncodableVector();
             for (int i = 1; i < chain.ChainElements.Count; i++)
             {
                 var c = chain.ChainElements[i].Certificate;
                 byte[] h = SHA256.HashData(c.RawData);
                 certRefsVec.Add(new DerSequence( // OtherCertID
-                    new DerSequence(new DerObjectIdentifier(NistObjectIdentifiers.IdSha256.Id), DerNull.Instance),
-                    new DerOctetString(h),
+                    new DerSequence(new DerSequence(new DerObjectIdentifier(NistObjectIdentifiers.IdSha256.Id), DerNull.Instance), new DerOctetString(h)),
                     new DerSequence(new DerSequence(new GeneralName(IssuerName(c))), new DerInteger(new BigInteger(c.GetSerialNumberString(), 16)))));
             }
             // The references go in as one unsigned attribute holding a sequence; with a
@@ -262,16 +263,21 @@ namespace MiriVo.Pki
                     string url = GetCdpUrlFromCert(el.Certificate);
                     if (string.IsNullOrEmpty(url)) continue;
                     byte[] crl = null;
-                    // Each download blocks with a 10-second limit, and only the SHA-256 hash of
-                    // the response is kept; any failure, such as a timeout or HTTP error, skips
-                    // that element without an entry.
-                    try { using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) }; crl = SHA256.HashData(http.GetByteArrayAsync(url).GetAwaiter().GetResult()); }
+                    DateTime crlIssued;
+                    // Each download blocks with a 10-second limit; the SHA-256 hash of the response
+                    // and the CRL's issue time are kept. Any failure, such as a timeout, an HTTP
+                    // error or a body that is not a CRL, skips that element without an entry.
+                    try { using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) }; var body = http.GetByteArrayAsync(url).GetAwaiter().GetResult(); crlIssued = new X509CrlParser().ReadCrl(body).ThisUpdate; crl = SHA256.HashData(body); }
                     catch { continue; }
-                    // Each entry pairs the hash and its algorithm identifier with the issuer name
-                    // of the certificate whose URL was read.
-                    revRefsVec.Add(new DerSequence( // CRLOCSRef
-                        new DerSequence(new DerSequence(new DerObjectIdentifier(NistObjectIdentifiers.IdSha256.Id), DerNull.Instance), new DerOctetString(crl)),
-                        new DerSequence(IssuerName(el.Certificate))));
+                    // Each entry is a CrlOcspRef whose [0] CRL list holds one CrlValidatedID: the
+                    // hash with its algorithm identifier, and the issuer name of the certificate
+                    // whose URL was read with the CRL's issue time.
+                    revRefsVec.Add(new DerSequence( // CrlOcspRef
+                        new DerTaggedObject(true, 0, new DerSequence( // CRLListID
+                            new DerSequence( // crls
+                                new DerSequence( // CrlValidatedID
+                                    new DerSequence(new DerSequence(new DerObjectIdentifier(NistObjectIdentifiers.IdSha256.Id), DerNull.Instance), new DerOctetString(crl)),
+                                    new DerSequence(IssuerName(el.Certificate), new DerUtcTime(crlIssued))))))));
                 }
                 // Added even when every download failed, in which case it holds an empty sequence.
                 cmsBytes = InjectUnsignedAttr(cmsBytes, "1.2.840.113549.1.9.16.2.22", new DerSequence(revRefsVec).GetEncoded());
@@ -280,9 +286,8 @@ namespace MiriVo.Pki
         }
 
         /// <summary>
-        /// Reads each matching extension's raw bytes as ASCII and takes the first "http", matched
-        /// case-insensitively, up to the next NUL, CR or LF. Returns null when no extension with
-        /// this OID contains "http".
+        /// Takes the first URI of the CRL distribution points that starts with "http", matched
+        /// case-insensitively. Returns null when the extension names none.
         /// </summary>
         private static string GetCdpUrlFromCert(X509Certificate2 cert)
         {
@@ -290,14 +295,8 @@ namespace MiriVo.Pki
             {
                 if (ext.Oid?.Value == "2.5.29.31")
                 {
-                    string content = System.Text.Encoding.ASCII.GetString(ext.RawData);
-                    int idx = content.IndexOf("http", StringComparison.OrdinalIgnoreCase);
-                    if (idx >= 0)
-                    {
-                        int end = content.IndexOfAny(new[] { '\0', '\r', '\n' }, idx);
-                        // When no delimiter follows, end is -1 and the rest of the text is taken.
-                        return end > 0 ? content.Substring(idx, end - idx) : content.Substring(idx);
-                    }
+                    string url = CertExtention.GetCRLDistributionPoint(cert).Find(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
+                    if (url != null) return url;
                 }
             }
             return null;

@@ -76,9 +76,9 @@ namespace MiriVo.Pki
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                // The pattern ":name:" filters fc-list to that family, and the "file" element asks
-                // it to print only each match's file path.
-                processStartInfo.ArgumentList.Add(":" + fontName + ":");
+                // The pattern ":family=name" filters fc-list to that family, and the "file" element
+                // asks it to print only each match's file path.
+                processStartInfo.ArgumentList.Add(":family=" + fontName);
                 processStartInfo.ArgumentList.Add("file");
 
                 using (Process process = Process.Start(processStartInfo))

@@ -37,7 +37,8 @@ namespace MiriVo.Pki
             string Pkcs11LibraryPath,
             SecureString pin,
             string serialNumber,
-            byte[] hashValue)
+            byte[] hashValue,
+            string hashOid = "2.16.840.1.101.3.4.2.1")
         {
             try
             {
@@ -103,6 +104,9 @@ namespace MiriVo.Pki
                                             break;
                                         }
                                     }
+                                    // Without the certificate there is no CKA_ID to find its key by.
+                                    if (CKA_ID == null)
+                                        throw new Exception("Certificate with serial " + serialNumber + " not found on the token.");
 
                                     if (pin is not null)
                                         SafePIN.WithSafeByteArray(pin, pinBytes =>
@@ -126,11 +130,11 @@ namespace MiriVo.Pki
                                         List<IObjectHandle> foundObjectsPri = session.FindAllObjects(searchTemplatePri);
 
                                         // CKM_RSA_PKCS only pads and signs, without hashing or
-                                        // adding an algorithm identifier, so the SHA-256
-                                        // DigestInfo is built here. The resulting signature
+                                        // adding an algorithm identifier, so the DigestInfo for
+                                        // hashOid (SHA-256 by default) is built here. The resulting signature
                                         // matches an ordinary SHA-256 RSA PKCS#1 v1.5 signature
                                         // when hashValue is the 32-byte SHA-256 digest.
-                                        byte[] baDigestInfo = CreateDigestInfo(hashValue, "2.16.840.1.101.3.4.2.1");
+                                        byte[] baDigestInfo = CreateDigestInfo(hashValue, hashOid);
 
 
                                         // Assuming you have a list of attributes you want to retrieve
@@ -287,11 +291,11 @@ namespace MiriVo.Pki
 
         private byte[] CreateDigestInfo(byte[] hash, string hashOid)
         {
-            // The AlgorithmIdentifier gets no parameters, so the NULL field is left out of the
-            // DER. For a 32-byte SHA-256 hash the DigestInfo is 49 bytes: a 13-byte identifier
-            // sequence, a 34-byte octet string and a 2-byte outer header.
+            // The AlgorithmIdentifier carries the NULL parameters that PKCS#1 v1.5 requires. For a
+            // 32-byte SHA-256 hash the DigestInfo is 51 bytes: a 15-byte identifier sequence, a
+            // 34-byte octet string and a 2-byte outer header.
             DigestInfo digestInfo = new DigestInfo(
-                new AlgorithmIdentifier(new DerObjectIdentifier(hashOid), null), hash);
+                new AlgorithmIdentifier(new DerObjectIdentifier(hashOid), DerNull.Instance), hash);
             return digestInfo.GetDerEncoded();
         }
 

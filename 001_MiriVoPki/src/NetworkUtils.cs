@@ -1,6 +1,7 @@
 /*
  * Frees a TCP port by stopping the processes that hold it. On Windows a PowerShell pipeline stops
- * every owner except the current process, and elsewhere a bash call runs fuser. The command gets
+ * every owner except the current process, and elsewhere a bash call runs fuser and kills every
+ * owner except the current process too. The command gets
  * up to three seconds, and exceptions are logged rather than thrown.
  */
 using System;
@@ -40,9 +41,10 @@ namespace MiriVo.Pki
                 else
                 {
                     psi.FileName = "/bin/bash";
-                    // fuser -k kills every process using the port, and this branch has no
-                    // exclusion for the current process.
-                    psi.Arguments = $"-c \"sudo fuser -k {port}/tcp\"";
+                    // fuser lists every process using the port, and each one but the current
+                    // process is killed, as on Windows.
+                    psi.ArgumentList.Add("-c");
+                    psi.ArgumentList.Add($"for pid in $(sudo fuser {port}/tcp 2>/dev/null); do [ \"$pid\" != \"{myPid}\" ] && sudo kill -9 \"$pid\"; done");
                 }
 
                 using (Process process = Process.Start(psi))

@@ -357,6 +357,10 @@ namespace MiriVo.Pki
                             // Width in points of maxLine at the chosen size. The box becomes that
                             // width plus 10, so a line measuring 150 points gives sigW 160.
                             float lineWidth = f.GetCalculatedBaseFont(true).GetWidthPoint(maxLine, pdfOption.FontSize);
+                            // The stamp's own lines add label prefixes, the name and the subject,
+                            // so the widest of them counts as well.
+                            foreach (string textLine in sigDisplayText.Split('\n'))
+                                lineWidth = Math.Max(lineWidth, f.GetCalculatedBaseFont(true).GetWidthPoint(textLine, pdfOption.FontSize));
 
                             _bf.GetWidthPoint(maxLine, pdfOption.FontSize);
 

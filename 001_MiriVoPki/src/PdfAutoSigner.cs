@@ -453,11 +453,13 @@ namespace MiriVo.Pki
 
                 byte[] signed = objSig.SignAdvanced(proccessFile, sigAppearance, cert, certChain, sigPageInfor, tkCert, info.LockedAfterSigned);
                 // A null result means the signer produced nothing. The input is moved to
-                // "<name>_failed.pdf" in the signed folder, replacing any earlier failed file.
+                // "<name>_failed.pdf" in the signed folder, replacing any earlier failed file, and
+                // the run fails.
                 if (signed == null)
                 {
                     string failedFilePath = Path.Combine(info.DestinationSignedPath, Path.GetFileNameWithoutExtension(proccessFile)) + "_failed.pdf";
                     MoveAndRenameFile(proccessFile, failedFilePath, true);
+                    throw new Exception("The signer returned no signed document.");
                 }
                 else // signed success!
                 {

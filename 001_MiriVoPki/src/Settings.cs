@@ -394,7 +394,7 @@ namespace MiriVo.Pki
 
         /// <summary>
         /// Looks up the certificate again on each call and signs with RSA PKCS#1 v1.5, declaring
-        /// SHA-256 as the digest algorithm whatever hashAlgoOid says.
+        /// the digest algorithm that hashAlgoOid names (SHA-256 when none is given).
         /// </summary>
         public byte[] SignHash(byte[] hash, string hashAlgoOid, System.Security.SecureString pin = null)
         {
@@ -409,7 +409,7 @@ namespace MiriVo.Pki
             }
 
             return StoreKeySigning.SignHashRsa(cert, hash,
-                System.Security.Cryptography.HashAlgorithmName.SHA256,
+                string.IsNullOrEmpty(hashAlgoOid) ? System.Security.Cryptography.HashAlgorithmName.SHA256 : System.Security.Cryptography.HashAlgorithmName.FromOid(hashAlgoOid),
                 System.Security.Cryptography.RSASignaturePadding.Pkcs1);
         }
     }
@@ -676,7 +676,9 @@ namespace MiriVo.Pki
         /// </summary>
         public byte[] SignHash(byte[] hash, string hashAlgoOid, System.Security.SecureString pin = null)
         {
-            return new HashSigner().SignHash(_libraryPath, pin, _serialNumber, hash);
+            return string.IsNullOrEmpty(hashAlgoOid)
+                ? new HashSigner().SignHash(_libraryPath, pin, _serialNumber, hash)
+                : new HashSigner().SignHash(_libraryPath, pin, _serialNumber, hash, hashAlgoOid);
         }
     }
 

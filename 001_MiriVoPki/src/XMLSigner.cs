@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
@@ -246,7 +247,7 @@ namespace MiriVo.Pki
 
             // Compute hashes of the chain certificates, excluding the signing (leaf) cert.
             using var hash = CreateHashAlgo(digestAlg);
-            var chain = new X509Chain();
+            using var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             chain.Build(cert);
 
@@ -297,14 +298,18 @@ namespace MiriVo.Pki
                     var dv = xmlDoc.CreateElement("ds", "DigestValue", DsigNs);
 
                     // memory-only GetAwaiter().GetResult() on HttpClient.GetByteArrayAsync.
-                    byte[] crlBytes = Array.Empty<byte>();
+                    byte[] crlBytes;
                     try
                     {
                         using var netClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
                         var netTask = netClient.GetByteArrayAsync(cdp);
                         crlBytes = hash.ComputeHash(netTask.GetAwaiter().GetResult());
                     }
-                    catch { /* CDP khong truy cap duoc: de DigestValue rong */ }
+                    catch (Exception ex)
+                    {
+                        // Without the CRL there is no digest, and a CRLRef with an empty one is invalid.
+                        throw new InvalidOperationException("Khong tai duoc CRL tu " + cdp + ": " + ex.Message, ex);
+                    }
 
                     dv.InnerText = Convert.ToBase64String(crlBytes);
                     daav.AppendChild(dm);
@@ -323,6 +328,7 @@ namespace MiriVo.Pki
                 cr_.AppendChild(crlrefs);
                 usp.AppendChild(cr_);
             }
+            foreach (var elem in chain.ChainElements) elem.Certificate.Dispose();
         }
 
         // Tim hoac tao UnsignedProperties/UnsignedSignatureProperties trong QualifyingProperties cua chu ky.
@@ -350,13 +356,8 @@ namespace MiriVo.Pki
                 // 2.5.29.31 = CRL Distribution Points
                 if (ext.Oid?.Value == "2.5.29.31")
                 {
-                    var raw = Encoding.ASCII.GetString(ext.RawData);
-                    var idx = raw.IndexOf("http", StringComparison.OrdinalIgnoreCase);
-                    if (idx >= 0)
-                    {
-                        var end = raw.IndexOfAny(new[] { '\0', '\r', '\n' }, idx);
-                        return end > 0 ? raw.Substring(idx, end - idx) : raw.Substring(idx);
-                    }
+                    var url = CertExtention.GetCRLDistributionPoint(cert).Find(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
+                    if (url != null) return url;
                 }
             }
             return null;
@@ -379,8 +380,25 @@ namespace MiriVo.Pki
             keyInfo.AddClause(new KeyInfoX509Data(certificate));
             signedXml.KeyInfo = keyInfo;
 
-            signedXml.ComputeSignature();
-            var dataToSign = XmlExtensions.ToByteArray(signedXml.Signature.SignedInfo.GetXml().OuterXml);
+            // The reference digests and SignedInfo are built with a placeholder key, whose
+            // SignatureValue is then replaced by the external signature.
+            using (var placeholderKey = RSA.Create())
+            {
+                signedXml.SigningKey = placeholderKey;
+                signedXml.ComputeSignature();
+            }
+            // The external signer signs SignedInfo in its canonical form, as verifiers read it.
+            var signedInfoDoc = new XmlDocument { PreserveWhitespace = true };
+            signedInfoDoc.AppendChild(signedInfoDoc.ImportNode(signedXml.SignedInfo.GetXml(), true));
+            var c14n = signedXml.SignedInfo.CanonicalizationMethodObject;
+            c14n.LoadInput(signedInfoDoc);
+            byte[] dataToSign;
+            using (var canonical = (Stream)c14n.GetOutput(typeof(Stream)))
+            using (var buffer = new MemoryStream())
+            {
+                canonical.CopyTo(buffer);
+                dataToSign = buffer.ToArray();
+            }
             var signatureBytes = externalSignerDelegate(dataToSign);
 
             var signatureElement = signedXml.GetXml();
@@ -408,7 +426,13 @@ namespace MiriVo.Pki
                 if (sigNodes.Count == 0) return false;
                 signedXml.LoadXml((XmlElement)sigNodes[0]!);
 
-                return signedXml.CheckSignature();
+                // The certificate in KeyInfo that verifies the signature must also be trusted:
+                // key usage and a chain to a trusted root are checked.
+                foreach (var data in signedXml.KeyInfo.OfType<KeyInfoX509Data>())
+                    foreach (X509Certificate2 signer in data.Certificates)
+                        if (signedXml.CheckSignature(signer, true))
+                            return signedXml.CheckSignature(signer, false);
+                return false;
             }
             catch
             {

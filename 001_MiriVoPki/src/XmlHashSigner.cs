@@ -1,9 +1,10 @@
 /*
  * Prepares an XML document for signing by an outside signer in three calls that share one
- * instance's state. Init loads the input bytes through a temporary file. GetDataToSign digests the
+ * instance's state. Init loads the input bytes through a temporary file, and fails on input that is
+ * not well-formed XML. GetDataToSign digests the
  * whole document or one referenced element, inserts a signature node, and returns a second hash as
  * Base64. CheckHashSignature tests the returned signature against that hash, and SignExternal
- * reloads the temporary file and embeds the signature value. XadesSignedXml extends reference
+ * reloads and deletes the temporary file and embeds the signature value. XadesSignedXml extends reference
  * lookup to a second document.
  */
 using System;
@@ -54,6 +55,10 @@ namespace MiriVo.Pki
             }
             catch (Exception ex)
             {
+                // Unreadable XML or a failed write ends the session here instead of leaving an
+                // empty document to hash and sign.
+                try { File.Delete(_tempFile); } catch { }
+                throw;
             }
         }
 
@@ -127,9 +132,13 @@ namespace MiriVo.Pki
         public byte[] SignExternal(string signedHashBase64) {
             XmlDocument unSignDoc = new XmlDocument();
             unSignDoc.XmlResolver = null;
-            XmlTextReader reader = new XmlTextReader(_tempFile);
-            reader.XmlResolver = null;
-            unSignDoc.Load(reader);
+            using (XmlTextReader reader = new XmlTextReader(_tempFile))
+            {
+                reader.XmlResolver = null;
+                unSignDoc.Load(reader);
+            }
+            // The temporary copy is no longer needed once it is reloaded.
+            File.Delete(_tempFile);
             // The signature value is attached under the root of the reloaded document, and the
             // result is returned as UTF-8 bytes.
             DsigSignature.AddSignatureValue(unSignDoc.DocumentElement, signedHashBase64);

@@ -18,8 +18,8 @@ namespace MiriVo.Pki.cert
     {
         /// <summary>
         /// groupsTested counts the stages passed and doubles as the step number in the failure
-        /// report. On the first slot, library load, slot list, session and certificate match reach
-        /// 4, so only a non-empty signature (+2, giving 6) lifts it past the threshold of 5 there.
+        /// report. On each slot, library load, slot list, session and certificate match reach 4, so
+        /// only a non-empty signature (+2, giving 6) lifts it past the threshold of 5 there.
         /// </summary>
         public bool CheckRobustness(string libraryPath, string pin, string serialNumber, out string report)
         {
@@ -46,6 +46,9 @@ namespace MiriVo.Pki.cert
 
                     foreach (var slot in slots)
                     {
+                        // Each slot counts on from library load and slot list alone, so the groups
+                        // of a skipped slot never add up toward the threshold of another.
+                        groupsTested = 2;
                         // A read-write session is opened per slot; the login and signing below
                         // both happen in it.
                         using (var session = slot.OpenSession(Net.Pkcs11Interop.Common.SessionType.ReadWrite))

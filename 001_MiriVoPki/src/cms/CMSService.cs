@@ -3,8 +3,8 @@
  * one of two paths by platform. On Windows the certificate comes from CertUtils.SelectCertificate
  * and CMSSigner builds the CMS. On other platforms the certificate and its token come from
  * CertUtils.GetP11Cert, the signed attributes are built and hashed locally, the token signs that
- * hash through HashSigner, and CmsSignerWithHash assembles the CMS from the parts. Both paths run
- * CertUtils.checkCert before signing.
+ * hash through HashSigner, and CmsSignerWithHash assembles the detached or attached CMS from the
+ * parts. Both paths run CertUtils.checkCert before signing.
  */
 using System;
 using System.Security.Cryptography;
@@ -72,7 +72,7 @@ namespace MiriVo.Pki.cms
                 // The content digest goes into the signed attributes, and the attribute DER is
                 // hashed again so the token signs only the attribute digest. Both hashes are
                 // SHA-256.
-                byte[] contentHash = SHA256.Create().ComputeHash(rawData);
+                byte[] contentHash = SHA256.HashData(rawData);
                 byte[] authAttrDer = CmsSignerWithHash.GetAuthenticatedAttributes(contentHash);
 
                 byte[] attrHash;
@@ -91,9 +91,11 @@ namespace MiriVo.Pki.cms
                 byte[] rawSignature = hashSigner.SignHash(p11Path, secPin, tkSerial, attrHash);
                 var bouncyCert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData);
                 // The exact attribute bytes that were hashed are passed in, so the embedded
-                // attributes match the signature that the token produced.
-                base64 = Convert.ToBase64String(
-                    CmsSignerWithHash.CreateCmsAttached(rawData, contentHash, bouncyCert, rawSignature, authAttrDer));
+                // attributes match the signature that the token produced. The options' Detached
+                // wins over the argument, as on Windows.
+                base64 = Convert.ToBase64String((cmsOptions?.Detached ?? detached)
+                    ? CmsSignerWithHash.CreateCmsComplete(contentHash, bouncyCert, rawSignature, authAttrDer)
+                    : CmsSignerWithHash.CreateCmsAttached(rawData, contentHash, bouncyCert, rawSignature, authAttrDer));
             }
             return base64;
         }

@@ -360,7 +360,8 @@ namespace MiriVo.Pki.cms
                     c.SerialNumber.Equals(ias.SerialNumber.Value) && c.IssuerDN.Equivalent(ias.Name));
             }
 
-            var ski = Asn1OctetString.GetInstance((Asn1TaggedObject)sid.ID, false).GetOctets();
+            // ID already unwraps the [0] tag and gives the subject key identifier OCTET STRING.
+            var ski = Asn1OctetString.GetInstance(sid.ID).GetOctets();
             return certs.FirstOrDefault(c =>
             {
                 var ext = c.GetExtensionValue(X509Extensions.SubjectKeyIdentifier);

@@ -352,10 +352,17 @@ namespace MiriVo.Pki.pdf
             Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[]{parser.ReadCertificate(x509Cert.RawData)};
 
             String tempPath = GetTempFileWithExtension(".pdf");
-            // The temp file is not deleted in this method.
-            File.WriteAllBytes(tempPath, Convert.FromBase64String(pdfInput));
-
-            byte[] signed = pdfSigner.SignAdvanced(tempPath, pdfSig, x509Cert, chain, pdfSig.listPages, p11Cert, false);
+            // The temp file is deleted once the signer has read it, whatever the outcome.
+            byte[] signed;
+            try
+            {
+                File.WriteAllBytes(tempPath, Convert.FromBase64String(pdfInput));
+                signed = pdfSigner.SignAdvanced(tempPath, pdfSig, x509Cert, chain, pdfSig.listPages, p11Cert, false);
+            }
+            finally
+            {
+                try { File.Delete(tempPath); } catch { /* best-effort cleanup */ }
+            }
 
             // SignAdvanced reports failure by returning null.
             if (signed == null)

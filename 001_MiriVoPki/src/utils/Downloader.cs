@@ -2,7 +2,7 @@
  * Downloads a URL to a file by running curl on Windows or wget on Linux, and obtains RFC 3161
  * timestamp tokens from a TSA over HTTP. The TSA client hashes the data with SHA-256, posts a
  * request with a random nonce that asks for the TSA certificate, and returns the encoded token
- * only when the status is granted or granted with modifications.
+ * only when the status is granted or granted with modifications and the token answers the request.
  */
 using System.Diagnostics;
 using System.Net;
@@ -63,12 +63,12 @@ public class Downloader
         var error = process.StandardError.ReadToEndAsync();
         process.WaitForExit();
 
-        // A non-zero exit code is reported on the console with the captured error text, and the
-        // method returns normally in either case.
+        // A non-zero exit code throws with the captured error text, so the caller does not go on
+        // with a missing or partial file.
         if (process.ExitCode == 0)
             Console.WriteLine("Done!");
         else
-            Console.WriteLine("Download error: " + error.Result);
+            throw new Exception("Download error: " + error.Result);
     }
 }
 
@@ -95,7 +95,7 @@ public static class TsaClient
         var hash = SHA256.HashData(dataToHash);
         var query = BuildTsQuery(hash);
 
-        using var req = new HttpRequestMessage(HttpMethod.Post, tsaUrl) { Content = new ByteArrayContent(query) };
+        using var req = new HttpRequestMessage(HttpMethod.Post, tsaUrl) { Content = new ByteArrayContent(query.GetEncoded()) };
         req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/timestamp-query");
 
         // Basic authentication is added only when a user name is given; a null password becomes
@@ -132,10 +132,19 @@ public static class TsaClient
         var tst = tsr.TimeStampToken;
         if (tst is null)
             throw new Exception("TSA response không chứa TimeStampToken.");
+        // The token must answer this request: same imprint, hash algorithm and nonce.
+        try
+        {
+            tsr.Validate(query);
+        }
+        catch (TspValidationException ex)
+        {
+            throw new Exception("TSA response không khớp với yêu cầu: " + ex.Message);
+        }
         return tst.GetEncoded();
     }
 
-    private static byte[] BuildTsQuery(byte[] sha256Hash)
+    private static TimeStampRequest BuildTsQuery(byte[] sha256Hash)
     {
         var nonceValue = new byte[8];
         RandomNumberGenerator.Fill(nonceValue);
@@ -145,7 +154,6 @@ public static class TsaClient
         var generator = new TimeStampRequestGenerator();
         // Asks the TSA to include its signing certificate in the token.
         generator.SetCertReq(true);
-        var req = generator.Generate(TspAlgorithms.Sha256, sha256Hash, nonce);
-        return req.GetEncoded();
+        return generator.Generate(TspAlgorithms.Sha256, sha256Hash, nonce);
     }
 }
