@@ -190,7 +190,7 @@ namespace MiriVo.Pki
 
                 // Visited offsets are not pushed again below, so this fires only when an offset
                 // was pushed twice before its first visit. A /Prev pointing back to a visited
-                // section just ends that branch.
+                // section is reported as a loop below.
                 if (!visited.Add(offset))
                 {
                     AddViolation(result, "PDF_XREF_CHAIN_LOOP", $"Phát hiện vòng lặp /Prev tại offset {offset}.", offset);
@@ -213,6 +213,10 @@ namespace MiriVo.Pki
                     if (!visited.Contains(previous))
                     {
                         prevQueue.Push(previous);
+                    }
+                    else
+                    {
+                        AddViolation(result, "PDF_XREF_CHAIN_LOOP", $"Phát hiện vòng lặp /Prev tại offset {previous}.", previous);
                     }
                 }
             }
@@ -429,7 +433,7 @@ namespace MiriVo.Pki
                 declaredEntryCount += index[i + 1];
             }
 
-            int entrySize = widths.Sum();
+            long entrySize = widths.Sum(w => (long)w);
             if (entrySize <= 0)
             {
                 AddViolation(result, "PDF_XREF_STREAM_W_INVALID", $"Xref stream object {xrefObjectNumber} có /W với tổng độ rộng bằng 0.", offset);

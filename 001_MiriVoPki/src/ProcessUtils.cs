@@ -53,6 +53,10 @@ namespace MiriVo.Pki
                     {
                         LogFactory.Error("Could not kill " + processName + ": " + pEx.Message);
                     }
+                    finally
+                    {
+                        p.Dispose();
+                    }
                 }
             }
             catch (Exception ex)

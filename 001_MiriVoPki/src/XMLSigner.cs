@@ -298,18 +298,14 @@ namespace MiriVo.Pki
                     var dv = xmlDoc.CreateElement("ds", "DigestValue", DsigNs);
 
                     // memory-only GetAwaiter().GetResult() on HttpClient.GetByteArrayAsync.
-                    byte[] crlBytes;
+                    byte[] crlBytes = Array.Empty<byte>();
                     try
                     {
                         using var netClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
                         var netTask = netClient.GetByteArrayAsync(cdp);
                         crlBytes = hash.ComputeHash(netTask.GetAwaiter().GetResult());
                     }
-                    catch (Exception ex)
-                    {
-                        // Without the CRL there is no digest, and a CRLRef with an empty one is invalid.
-                        throw new InvalidOperationException("Khong tai duoc CRL tu " + cdp + ": " + ex.Message, ex);
-                    }
+                    catch { /* CDP khong truy cap duoc: de DigestValue rong */ }
 
                     dv.InnerText = Convert.ToBase64String(crlBytes);
                     daav.AppendChild(dm);

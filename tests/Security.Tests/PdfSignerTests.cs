@@ -43,6 +43,23 @@ public class PdfSignerTests(ServiceFixture fixture)
         Assert.True(signer.GetProperty("integrityOk").GetBoolean());
         Assert.Equal("Approved", signer.GetProperty("reason").GetString());
     }
+
+    [Fact]
+    public void A_named_position_is_as_wide_as_the_stamps_widest_line()
+    {
+        var tk = TokenSigner();
+        var cert = new X509Certificate2(tk.cert);
+        var chain = new[] { new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData) };
+        float Width(bool subject)
+        {
+            var ap = new PDFSignatureAP { Visible = true, UsePosition = true, SelectedPosition = "BOTTOM RIGHT", SigContact = "A", IsAddSubjectDN = subject, FontSize = 9, SignStampType = "Description" };
+            var reader = new iTextSharp.text.pdf.PdfReader(new PDFSigner().Sign(TestFiles.Pdf("Contract"), ap, new List<int> { 1 }, cert, chain, tk, false, false));
+            var widget = reader.AcroFields.GetFieldPositions(reader.AcroFields.GetSignatureNames().Single());
+            return widget[3] - widget[1];
+        }
+        // The subject line is far longer than the contact, and "Digitally Signed by: A" than "A".
+        Assert.True(Width(true) > Width(false) && Width(false) > 30);
+    }
 }
 
 public class PadesLtvTests

@@ -44,6 +44,14 @@ public class SignJobTests(ServiceFixture fixture)
     }
 
     [Fact]
+    public async Task SignPdf_refuses_a_page_range_it_cannot_read()
+    {
+        var body = await Post(new { Type = "signPdf", Data = Convert.ToBase64String(TestFiles.Pdf("pages")), CertSerial = Hosts.Get("MIRIVO_SIGNER_SERIAL"), SigOptions = new { PageRange = "1,2-4" } });
+        Assert.Equal(-1, body.GetProperty("status").GetInt32());
+        Assert.Contains("page range", body.GetProperty("message").GetString());
+    }
+
+    [Fact]
     public async Task Unknown_or_missing_type_is_a_bad_request()
     {
         await Post(new { Type = "signFax", Data = "" }, HttpStatusCode.BadRequest);

@@ -128,6 +128,7 @@ public class InternalApiKeyTests
         const string key = "0123456789abcdef0123456789abcdef";
         using var service = new ServiceProcess(new Dictionary<string, string> { ["MIRIVO_DEPLOYMENT_MODE"] = "server", ["MIRIVO_INTERNAL_API_KEY"] = key });
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.Client.GetAsync("/api/v2/trust-store")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await service.Client.PostAsJsonAsync("/diagnostics/tokens/" + Hosts.Get("MIRIVO_TOKEN_SERIAL") + "/pin/change", new { })).StatusCode);
         var wrong = new HttpRequestMessage(HttpMethod.Get, "/api/v2/trust-store");
         wrong.Headers.Add("X-Internal-Api-Key", key.ToUpperInvariant());
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.Client.SendAsync(wrong)).StatusCode);

@@ -26,9 +26,9 @@ namespace MiriVo.Pki.cert
 
             try
             {
-                // GetFiles gathers the whole tree before the loop, so one unreadable subdirectory
-                // throws here and the scan returns an empty list.
-                var files = Directory.GetFiles(searchPath, "*.so*", SearchOption.AllDirectories);
+                // GetFiles gathers the whole tree before the loop; unreadable subdirectories are
+                // skipped, so modules elsewhere in the tree are still found.
+                var files = Directory.GetFiles(searchPath, "*.so*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
 
                 foreach (var file in files)
                 {

@@ -197,7 +197,10 @@ namespace MiriVo.Pki.cert
                 string s = Marshal.PtrToStringAnsi(IntPtr.Add(ptr, offset));
                 if (string.IsNullOrEmpty(s)) break;
                 list.Add(s);
-                offset += s.Length + 1; // + null terminator
+                // The offset moves by the name's bytes, which a multibyte encoding makes more
+                // than its characters.
+                while (Marshal.ReadByte(ptr, offset) != 0) offset++;
+                offset++; // + null terminator
             }
             return list;
         }

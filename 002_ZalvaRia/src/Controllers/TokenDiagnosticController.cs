@@ -1,5 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using MiriVo.Pki;
+using ZalvaRia.Filters;
 using ZalvaRia.Models;
 using ZalvaRia.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -10,6 +11,7 @@ namespace ZalvaRia.Controllers;
 /// API chẩn đoán token USB ký số: dò thư viện PKCS#11, đếm slot, đối chiếu chứng thư công khai ↔ objects trên thẻ.
 /// </summary>
 [ApiController]
+[TypeFilter(typeof(InternalApiKeyFilter))]
 public class TokenDiagnosticController : ControllerBase
 {
     private readonly TokenDiagnosticService _service;

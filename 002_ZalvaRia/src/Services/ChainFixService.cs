@@ -27,7 +27,7 @@ public class ChainFixService
         var response = new ChainFixResponse { Steps = new List<ChainFixStep>() };
 
         // Step 0: Build chain to see what's missing
-        var chain = BuildChain(cert, out var chainOk, out var missingIssuers);
+        using var chain = BuildChain(cert, out var chainOk, out var missingIssuers);
         if (chainOk)
         {
             response.Status = 1;
@@ -42,12 +42,12 @@ public class ChainFixService
         // Step 2: Download & install each missing cert
         foreach (var item in missingCerts)
         {
-            var step = await FetchAndInstallAsync(item.issuerDn, item.url, item.isRoot);
+            var step = await FetchAndInstallAsync(item.issuerDn, item.url, item.isRoot, item.child);
             response.Steps.Add(step);
         }
 
         // Step 3: Rebuild chain to verify
-        chain = BuildChain(cert, out var chainOkAfter, out _);
+        using var chainAfter = BuildChain(cert, out var chainOkAfter, out _);
         response.ChainOk = chainOkAfter;
         response.Status = response.Steps.Any(s => s.Installed) ? 1 : 0;
         response.Message = chainOkAfter
@@ -65,7 +65,10 @@ public class ChainFixService
         chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
         chain.ChainPolicy.DisableCertificateDownloads = false; // Windows AIA auto-download
 
-        chainOk = chain.Build(cert);
+        chain.Build(cert);
+        // AllFlags lets Build succeed on a partial chain or an untrusted root, which are exactly
+        // what this fix looks for, so those statuses decide.
+        chainOk = !chain.ChainStatus.Any(s => s.Status is X509ChainStatusFlags.PartialChain or X509ChainStatusFlags.UntrustedRoot);
         if (!chainOk)
         {
             // Collect untrusted/missing issuers
@@ -87,10 +90,10 @@ public class ChainFixService
         return chain;
     }
 
-    private List<(string issuerDn, string url, bool isRoot)> CollectMissingCerts(
+    private List<(string issuerDn, string url, bool isRoot, X509Certificate2 child)> CollectMissingCerts(
         X509Certificate2 leaf, X509Chain chain, List<string> missingIssuers)
     {
-        var result = new List<(string, string, bool)>();
+        var result = new List<(string, string, bool, X509Certificate2)>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var element in chain.ChainElements)
@@ -104,7 +107,7 @@ public class ChainFixService
                 if (!seen.Contains(url))
                 {
                     seen.Add(url);
-                    result.Add((cert2.Issuer, url, isRoot));
+                    result.Add((cert2.Issuer, url, isRoot, cert2));
                 }
             }
         }
@@ -118,7 +121,7 @@ public class ChainFixService
                 if (!seen.Contains(url))
                 {
                     seen.Add(url);
-                    result.Add((leaf.Issuer, url, false));
+                    result.Add((leaf.Issuer, url, false, leaf));
                 }
             }
         }
@@ -134,13 +137,10 @@ public class ChainFixService
             var aiaExt = cert.Extensions[OidAIA];
             if (aiaExt == null) return urls;
 
-            var raw = aiaExt.RawData;
-            var ascii = System.Text.Encoding.ASCII.GetString(raw);
-            var matches = Regex.Matches(ascii, @"https?://[^\x00-\x1F\x7F \""<>\[\]{}|\\^`]+");
-            foreach (Match m in matches)
+            // Only the CA Issuers access descriptions, read as ASN.1; OCSP locations are left out.
+            foreach (var url in CertExtention.GetAuthorityInformationAccessCaIssuersUrl(cert))
             {
-                var url = m.Value.TrimEnd('.');
-                if (!urls.Contains(url))
+                if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !urls.Contains(url))
                     urls.Add(url);
             }
         }
@@ -148,7 +148,7 @@ public class ChainFixService
         return urls;
     }
 
-    private async Task<ChainFixStep> FetchAndInstallAsync(string issuerDn, string primaryUrl, bool isRoot)
+    private async Task<ChainFixStep> FetchAndInstallAsync(string issuerDn, string primaryUrl, bool isRoot, X509Certificate2 child)
     {
         var step = new ChainFixStep
         {
@@ -184,6 +184,12 @@ public class ChainFixService
         try
         {
             var caCert = new X509Certificate2(certBytes);
+            // Only the certificate that issued the child goes into a store: its name must be the
+            // child's issuer, and its key must verify the child's signature.
+            var parser = new Org.BouncyCastle.X509.X509CertificateParser();
+            if (!caCert.SubjectName.RawData.AsSpan().SequenceEqual(child.IssuerName.RawData))
+                throw new Exception("Chứng thư tải về không phải CA đã cấp chứng thư " + child.Subject + ".");
+            parser.ReadCertificate(child.RawData).Verify(parser.ReadCertificate(caCert.RawData).GetPublicKey());
             step.Subject = caCert.GetNameInfo(X509NameType.SimpleName, false);
             step.Issuer = caCert.Issuer;
             var isRootForced = caCert.Subject == caCert.Issuer;

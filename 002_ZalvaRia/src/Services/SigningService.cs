@@ -261,10 +261,9 @@ namespace ZalvaRia.Services
                 try
                 {
                     LogFactory.Info("Parsing page range: " + opt.PageRange);
-                    // Example: "1, 3,5" yields [1, 3, 5], since each entry is trimmed. Select runs
-                    // lazily inside the loop, so "1,2-4" adds 1, then throws on "2-4" and logs.
-                    // listPages is left as [1] rather than null. Empty entries such as "1,,2" fail
-                    // the same way.
+                    // Example: "1, 3,5" yields [1, 3, 5], since each entry is trimmed. An entry
+                    // that is not a number, such as "2-4" or the empty one in "1,,2", is logged and
+                    // fails the request, so no document is signed on a partial page list.
                     string[] splitPages = opt.PageRange.Split(",");
                     ap.listPages = new List<int>();
                     foreach (int item in splitPages.Select(p => int.Parse(p.Trim())))
@@ -275,6 +274,7 @@ namespace ZalvaRia.Services
                 catch (Exception)
                 {
                     LogFactory.Error("Invalid page range format: " + opt.PageRange);
+                    throw new ArgumentException("Invalid page range format: " + opt.PageRange);
                 }
             }
 

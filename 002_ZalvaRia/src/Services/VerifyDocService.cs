@@ -468,16 +468,9 @@ public static class VerifyDocService
             var ext = cert.Extensions[oid];
             if (ext == null) return results;
 
-            string rawText = Encoding.ASCII.GetString(ext.RawData);
-            int idx = 0;
-            while ((idx = rawText.IndexOf("http", idx, StringComparison.OrdinalIgnoreCase)) >= 0)
-            {
-                int end = idx;
-                while (end < rawText.Length && rawText[end] > 0x1F && rawText[end] < 0x80) end++;
-                string url = rawText[idx..end].Trim();
-                if (url.Length > 4) results.Add(url);
-                idx = end;
-            }
+            // The distribution points are read as ASN.1, so the DER bytes after a URL never join it.
+            results.AddRange(MiriVo.Pki.CertExtention.GetCRLDistributionPoint(cert)
+                .Where(url => url.StartsWith("http", StringComparison.OrdinalIgnoreCase)));
         }
         catch { /* ignore */ }
         return results;
@@ -529,7 +522,11 @@ public static class VerifyDocService
                     return true;
             }
         }
-        catch { /* ignore parsing errors */ }
+        catch (Exception ex)
+        {
+            // A body that does not read as a CRL tells nothing about the serial.
+            throw new InvalidDataException("CRL không đọc được: " + ex.Message, ex);
+        }
         return false;
     }
 }
