@@ -76,7 +76,12 @@ namespace MiriVo.Pki
                 throw new CertificateException("OCSP responder status " + ocspResp.Status);
 
             var basic = (BasicOcspResp)ocspResp.GetResponseObject();
-            var signer = basic.GetCerts().FirstOrDefault(c => basic.Verify(c.GetPublicKey())) ?? (basic.Verify(issuer.GetPublicKey()) ? issuer : null);
+            // An embedded responder certificate counts only when the issuer signed it for OCSP
+            // signing; otherwise the issuer's own key must verify the response.
+            var signer = basic.GetCerts().FirstOrDefault(c => basic.Verify(c.GetPublicKey())
+                    && c.GetExtendedKeyUsage()?.Contains(Org.BouncyCastle.Asn1.X509.KeyPurposeID.id_kp_OCSPSigning) == true
+                    && IsIssuer(new X509Certificate2(issuer.GetEncoded()), new X509Certificate2(c.GetEncoded())))
+                ?? (basic.Verify(issuer.GetPublicKey()) ? issuer : null);
             if (signer == null)
                 throw new CertificateException("Chữ ký trên phản hồi OCSP không hợp lệ.");
 
