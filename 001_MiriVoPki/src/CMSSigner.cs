@@ -291,15 +291,7 @@ namespace MiriVo.Pki
         /// </summary>
         private static string GetCdpUrlFromCert(X509Certificate2 cert)
         {
-            foreach (var ext in cert.Extensions)
-            {
-                if (ext.Oid?.Value == "2.5.29.31")
-                {
-                    string url = CertExtention.GetCRLDistributionPoint(cert).Find(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
-                    if (url != null) return url;
-                }
-            }
-            return null;
+            return CertExtention.GetCRLDistributionPoint(cert).Find(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

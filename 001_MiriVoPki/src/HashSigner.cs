@@ -38,7 +38,7 @@ namespace MiriVo.Pki
             SecureString pin,
             string serialNumber,
             byte[] hashValue,
-            string hashOid = "2.16.840.1.101.3.4.2.1")
+            string hashOid = null)
         {
             try
             {
@@ -131,10 +131,10 @@ namespace MiriVo.Pki
 
                                         // CKM_RSA_PKCS only pads and signs, without hashing or
                                         // adding an algorithm identifier, so the DigestInfo for
-                                        // hashOid (SHA-256 by default) is built here. The resulting signature
-                                        // matches an ordinary SHA-256 RSA PKCS#1 v1.5 signature
-                                        // when hashValue is the 32-byte SHA-256 digest.
-                                        byte[] baDigestInfo = CreateDigestInfo(hashValue, hashOid);
+                                        // hashOid (SHA-256 when none is given) is built here. The
+                                        // resulting signature matches an ordinary RSA PKCS#1 v1.5
+                                        // signature when hashValue is a digest of that algorithm.
+                                        byte[] baDigestInfo = CreateDigestInfo(hashValue, string.IsNullOrEmpty(hashOid) ? "2.16.840.1.101.3.4.2.1" : hashOid);
 
 
                                         // Assuming you have a list of attributes you want to retrieve

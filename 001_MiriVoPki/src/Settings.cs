@@ -676,9 +676,7 @@ namespace MiriVo.Pki
         /// </summary>
         public byte[] SignHash(byte[] hash, string hashAlgoOid, System.Security.SecureString pin = null)
         {
-            return string.IsNullOrEmpty(hashAlgoOid)
-                ? new HashSigner().SignHash(_libraryPath, pin, _serialNumber, hash)
-                : new HashSigner().SignHash(_libraryPath, pin, _serialNumber, hash, hashAlgoOid);
+            return new HashSigner().SignHash(_libraryPath, pin, _serialNumber, hash, hashAlgoOid);
         }
     }
 

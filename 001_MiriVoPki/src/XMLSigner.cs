@@ -346,18 +346,7 @@ namespace MiriVo.Pki
 
         // Lay URL http dau tien trong extension CRL Distribution Points (OID 2.5.29.31).
         private static string? GetCdpUrl(X509Certificate2 cert)
-        {
-            foreach (var ext in cert.Extensions)
-            {
-                // 2.5.29.31 = CRL Distribution Points
-                if (ext.Oid?.Value == "2.5.29.31")
-                {
-                    var url = CertExtention.GetCRLDistributionPoint(cert).Find(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
-                    if (url != null) return url;
-                }
-            }
-            return null;
-        }
+            => CertExtention.GetCRLDistributionPoint(cert).Find(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Ký XML chưa ký (external signer – SmartCA/HSM): SignedInfo → sign ngoài phiên → nhúng SignatureValue.</summary>
         public string SignExternal(byte[] xmlData, X509Certificate2 certificate, Func<byte[], byte[]> externalSignerDelegate)

@@ -80,7 +80,7 @@ namespace MiriVo.Pki
             // signing; otherwise the issuer's own key must verify the response.
             var signer = basic.GetCerts().FirstOrDefault(c => basic.Verify(c.GetPublicKey())
                     && c.GetExtendedKeyUsage()?.Contains(Org.BouncyCastle.Asn1.X509.KeyPurposeID.id_kp_OCSPSigning) == true
-                    && IsIssuer(new X509Certificate2(issuer.GetEncoded()), new X509Certificate2(c.GetEncoded())))
+                    && c.IsSignatureValid(issuer.GetPublicKey()))
                 ?? (basic.Verify(issuer.GetPublicKey()) ? issuer : null);
             if (signer == null)
                 throw new CertificateException("Chữ ký trên phản hồi OCSP không hợp lệ.");
