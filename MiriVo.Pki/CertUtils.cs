@@ -45,7 +45,7 @@ namespace MiriVo.Pki
 
             // Matching compares the serial string of each parsed certificate exactly, case
             // included.
-            TkCert tkCert = GetTkCertFormSerial(certs, serial);
+            TkCert tkCert = GetTkCertFromSerial(certs, serial);
 
             if (tkCert == null)
             {
@@ -68,9 +68,7 @@ namespace MiriVo.Pki
             X509KeyUsageFlags keyUsages = keyUsageExtension.KeyUsages;
             // Only the DigitalSignature bit is tested; other bits such as NonRepudiation neither
             // help nor hurt.
-            bool hasDigitalSignature = (keyUsages & X509KeyUsageFlags.DigitalSignature) != 0;
-
-            return hasDigitalSignature;
+            return (keyUsages & X509KeyUsageFlags.DigitalSignature) != 0;
         }
 
         
@@ -328,7 +326,7 @@ namespace MiriVo.Pki
         /// serial, or null. Entries whose bytes cannot be parsed are written to the console and
         /// skipped, without stopping the search.
         /// </summary>
-        public static TkCert GetTkCertFormSerial(List<TkCert> certificates, string serial)
+        public static TkCert GetTkCertFromSerial(List<TkCert> certificates, string serial)
         {
             foreach (TkCert tkCert in certificates)
             {
@@ -372,7 +370,7 @@ namespace MiriVo.Pki
         /// 0A1B gives "Signer A - 0A1B". A null list gives an empty list, and unparsable entries
         /// are skipped, so indexes here need not line up with p11Certs.
         /// </summary>
-        public static List<string> GertCertListString(List<TkCert> p11Certs)
+        public static List<string> GetCertListString(List<TkCert> p11Certs)
         {
             List<string> items = new List<string>();
 

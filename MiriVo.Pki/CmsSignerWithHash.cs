@@ -51,8 +51,7 @@ namespace MiriVo.Pki
             // The parsed object is the form that every Create method below takes as its cert
             // argument.
             var parser = new Org.BouncyCastle.X509.X509CertificateParser();
-            var bcCert = parser.ReadCertificate(certBytes);
-            return bcCert;
+            return parser.ReadCertificate(certBytes);
         }
 
 
@@ -156,8 +155,7 @@ namespace MiriVo.Pki
                 sinfos);
             // The outer ContentInfo tagged as signedData wraps the structure, giving the complete
             // DER blob that BouncyCastle's CmsSignedData can load.
-            byte[] encoded5 = new ContentInfo(PkcsObjectIdentifiers.SignedData, signedData).GetEncoded();
-            return encoded5;
+            return new ContentInfo(PkcsObjectIdentifiers.SignedData, signedData).GetEncoded();
         }
 
 
@@ -221,9 +219,7 @@ namespace MiriVo.Pki
                 new DerSet(signerInfos)
             );
 
-            byte[] encoded5 = new ContentInfo(PkcsObjectIdentifiers.SignedData, signedData).GetEncoded();
-
-            return encoded5;
+            return new ContentInfo(PkcsObjectIdentifiers.SignedData, signedData).GetEncoded();
         }
 
 
@@ -422,9 +418,7 @@ namespace MiriVo.Pki
 
             // The returned DER carries the hash as embedded content, so VerifyCmsAttached gives
             // the hash bytes back as extractedData.
-            byte[] cmsSignedDataBytes = contentInfo.GetEncoded();
-
-            return cmsSignedDataBytes;
+            return contentInfo.GetEncoded();
         }
     }
 }

@@ -173,8 +173,8 @@ namespace MiriVo.Pki
                                             // The low-level calls take raw numeric handles, so
                                             // these are taken from the high-level session and key
                                             // objects.
-                                            ulong sessionHandle = (ulong)session.SessionId;
-                                            ulong privKeyHandle = (ulong)foundObjectsPri[0].ObjectId;
+                                            ulong sessionHandle = session.SessionId;
+                                            ulong privKeyHandle = foundObjectsPri[0].ObjectId;
 
                                             LogFactory.Info($"privKeyHandle = {privKeyHandle}");
                                             LogFactory.Info($"sessionHandle = {sessionHandle}");

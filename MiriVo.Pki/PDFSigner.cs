@@ -135,7 +135,7 @@ namespace MiriVo.Pki
                         else if (listPages[i] == -1)
                         {
                             // For example, -1 on a 7-page document adds page 7.
-                            sPages.Add((int)numOfPages);
+                            sPages.Add(numOfPages);
                         }
                         else
                         {
@@ -600,7 +600,6 @@ namespace MiriVo.Pki
         {
             if (pdfSigOptions.NameFromDigitalCertificate)
             {
-                var subjectDn = chain[0].SubjectDN;
                 // The CN is written back into the caller's options as SubjectDN, so the later call
                 // from SetSigText sees the same value.
                 pdfSigOptions.SubjectDN = CertificateInfo.GetSubjectFields(chain[0]).GetField("CN");
@@ -699,7 +698,6 @@ namespace MiriVo.Pki
             // Helvetica at 10 points is kept only if ResolveSignatureFont throws. The size is
             // replaced by FontSize either way.
             Font myFont = FontFactory.GetFont("Helvetica", 10, BaseColor.BLACK);
-            BaseFont bf = myFont.BaseFont;
 
             try
             {

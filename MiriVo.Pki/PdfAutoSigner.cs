@@ -260,7 +260,7 @@ namespace MiriVo.Pki
         /// The serial argument is used only on Linux to pick the token certificate. On other
         /// platforms the serial stored in the configuration is used instead.
         /// </summary>
-        public static void Sign(string proccessFile, SecureString userPin, string serial)
+        public static void Sign(string processFile, SecureString userPin, string serial)
         {
             LogFactory.Info("Start auto signing process");
             SigningOptions info = Utils.GetConfigInfo();
@@ -295,18 +295,18 @@ namespace MiriVo.Pki
                 {
                     Directory.CreateDirectory(info.SaveOriginalFilePath);
                 }
-                if (!File.Exists(proccessFile))
+                if (!File.Exists(processFile))
                 {
-                    LogFactory.Error("File to sign not found! Path: " + proccessFile);
+                    LogFactory.Error("File to sign not found! Path: " + processFile);
                     return;
                 }
                 // The backup is taken before any certificate or PIN check, so a copy of the
                 // original exists even when signing later fails.
-                CopyFileWithAutoRename(proccessFile, info.SaveOriginalFilePath);
+                CopyFileWithAutoRename(processFile, info.SaveOriginalFilePath);
 
                 string destDirectory = Utils.GetFilesFolder();
 
-                CopyFileWithAutoRename(proccessFile, destDirectory);
+                CopyFileWithAutoRename(processFile, destDirectory);
 
                 X509Certificate2 cert = null;
                 TkCert tkCert = null;
@@ -319,12 +319,12 @@ namespace MiriVo.Pki
                     List<TkCert> p11listCerts = CertUtils.GetP11Certificates();
                     // The token list is checked through its string form; an empty list stops the
                     // run before any serial lookup.
-                    if (CertUtils.GertCertListString(p11listCerts).Count == 0)
+                    if (CertUtils.GetCertListString(p11listCerts).Count == 0)
                     {
                         throw new Exception("No certificate found!");
                     }
 
-                    tkCert = CertUtils.GetTkCertFormSerial(p11listCerts, serial);
+                    tkCert = CertUtils.GetTkCertFromSerial(p11listCerts, serial);
                     if (tkCert == null)
                     {
                         throw new Exception("Not found certificate!");
@@ -332,20 +332,20 @@ namespace MiriVo.Pki
 
                     cert = new X509Certificate2(tkCert.cert);
 
-                    bool pinVeriSuccess = false;
+                    bool pinVerified = false;
 
                     try
                     {
                         // Any exception from the PIN check is logged and treated as a wrong PIN,
                         // so the caller sees "Invalid PIN!" either way.
-                        pinVeriSuccess = new TokenHandle().CheckUserPIN(userPin, tkCert);
+                        pinVerified = new TokenHandle().CheckUserPIN(userPin, tkCert);
                     }
                     catch (Exception ex)
                     {
                         LogFactory.Error(ex.Message);
                     }
 
-                    if (!pinVeriSuccess)
+                    if (!pinVerified)
                     {
                         LogFactory.Error("Invalid PIN!");
                         throw new Exception("Invalid PIN!");
@@ -393,14 +393,14 @@ namespace MiriVo.Pki
                 // The flags are tested in a fixed order: first page, last page, all pages, listed
                 // pages, then page 1 as the default. The last-page choice is stored as -1, and all
                 // pages leaves the list empty and sets SigAllPages instead.
-                List<int> sigPageInfor = new List<int>();
+                List<int> sigPages = new List<int>();
                 if (info.IsFirstPageSelected)
                 {
-                    sigPageInfor.Add(1);
+                    sigPages.Add(1);
                 }
                 else if (info.IsLastPageSelected)
                 {
-                    sigPageInfor.Add(-1);
+                    sigPages.Add(-1);
                 }
                 else if (info.IsAllPagesSelected)
                 {
@@ -423,12 +423,12 @@ namespace MiriVo.Pki
                                 int end = int.Parse(arrangePage[1]);
                                 for (int vp = start; vp <= end; vp++)
                                 {
-                                    sigPageInfor.Add(vp);
+                                    sigPages.Add(vp);
                                 }
                             }
                             else
                             {
-                                sigPageInfor.Add(int.Parse(itempage));
+                                sigPages.Add(int.Parse(itempage));
                             }
                         }
                     }
@@ -441,7 +441,7 @@ namespace MiriVo.Pki
                 }
                 else
                 {
-                    sigPageInfor.Add(1);
+                    sigPages.Add(1);
                 }
 
                 PDFSigner objSig = new PDFSigner();
@@ -451,14 +451,14 @@ namespace MiriVo.Pki
                 // BouncyCastle form.
                 var certChain = new[] { parser.ReadCertificate(cert.RawData) };
 
-                byte[] signed = objSig.SignAdvanced(proccessFile, sigAppearance, cert, certChain, sigPageInfor, tkCert, info.LockedAfterSigned);
+                byte[] signed = objSig.SignAdvanced(processFile, sigAppearance, cert, certChain, sigPages, tkCert, info.LockedAfterSigned);
                 // A null result means the signer produced nothing. The input is moved to
                 // "<name>_failed.pdf" in the signed folder, replacing any earlier failed file, and
                 // the run fails.
                 if (signed == null)
                 {
-                    string failedFilePath = Path.Combine(info.DestinationSignedPath, Path.GetFileNameWithoutExtension(proccessFile)) + "_failed.pdf";
-                    MoveAndRenameFile(proccessFile, failedFilePath, true);
+                    string failedFilePath = Path.Combine(info.DestinationSignedPath, Path.GetFileNameWithoutExtension(processFile)) + "_failed.pdf";
+                    MoveAndRenameFile(processFile, failedFilePath, true);
                     throw new Exception("The signer returned no signed document.");
                 }
                 else // signed success!
@@ -475,15 +475,15 @@ namespace MiriVo.Pki
                         // The LTV step works on the signed bytes in memory, so only the
                         // LTV-enabled version is written to disk.
                         byte[] signedLtv = objLtv.enableLtv(signed);
-                        SaveFileWithSuffix(info.DestinationSignedPath, Path.GetFileName(proccessFile), signedLtv, signOptions.AddSuffix);
+                        SaveFileWithSuffix(info.DestinationSignedPath, Path.GetFileName(processFile), signedLtv, signOptions.AddSuffix);
                     }
                     else
                     {
-                        SaveFileWithSuffix(info.DestinationSignedPath, Path.GetFileName(proccessFile), signed, signOptions.AddSuffix);
+                        SaveFileWithSuffix(info.DestinationSignedPath, Path.GetFileName(processFile), signed, signOptions.AddSuffix);
                     }
 
                     // remove the source file after saving the signed copy
-                    File.Delete(proccessFile);
+                    File.Delete(processFile);
                 }
                 LogFactory.Info("Signing successfully!");
 
@@ -502,8 +502,8 @@ namespace MiriVo.Pki
                     // Runs after success, failure and exceptions alike. If the input still exists,
                     // for example after an exception before the delete, it is moved to the
                     // "_failed" name; otherwise MoveAndRenameFile only logs and returns false.
-                    string failedFilePath = Path.Combine(info.DestinationSignedPath, Path.GetFileNameWithoutExtension(proccessFile)) + "_failed.pdf";
-                    MoveAndRenameFile(proccessFile, failedFilePath, true);
+                    string failedFilePath = Path.Combine(info.DestinationSignedPath, Path.GetFileNameWithoutExtension(processFile)) + "_failed.pdf";
+                    MoveAndRenameFile(processFile, failedFilePath, true);
                 }
                 catch { }
             }

@@ -313,7 +313,7 @@ namespace MiriVo.Pki
         /// Documents folder, is swallowed, so callers get no signal and later steps may find
         /// folders absent.
         /// </summary>
-        public static void CreateDefaultForlders()
+        public static void CreateDefaultFolders()
         {
             try
             {

@@ -224,7 +224,7 @@ public static class VerifyService
                             // The TSA certificate is the first certificate in the token matching
                             // the token's SignerID; if none matches, TsaCertificateRaw stays null.
                             var matches = info.GetCertificates().EnumerateMatches(info.SignerID);
-                            foreach (var c in matches) { embeddedTsaCert = ((X509Certificate)c).GetEncoded(); break; }
+                            foreach (var c in matches) { embeddedTsaCert = c.GetEncoded(); break; }
                         }
                         catch { }
                     }
@@ -520,7 +520,7 @@ public static class VerifyService
             X509Certificate? bcCert = null;
             foreach (var match in matches)
             {
-                bcCert = (X509Certificate)match;
+                bcCert = match;
                 break;
             }
 
@@ -704,7 +704,7 @@ public static class VerifyService
             {
                 foreach (var c in tst.GetCertificates().EnumerateMatches(tst.SignerID))
                 {
-                    tsaCertRaw = ((X509Certificate)c).GetEncoded();
+                    tsaCertRaw = c.GetEncoded();
                     break;
                 }
             }

@@ -100,7 +100,7 @@ namespace MiriVo.Pki
                 ? options.ReferenceTransform!
                 : options.CanonicalizationMethod;
             reference.AddTransform(refTransform == "c14n"
-                ? (Transform)new XmlDsigC14NTransform()
+                ? new XmlDsigC14NTransform()
                 : new XmlDsigExcC14NTransform());
 
             signedXml.AddReference(reference);
@@ -176,7 +176,7 @@ namespace MiriVo.Pki
 
         /// <summary>Tương thích tham chiếu: ký XML với tùy chọn mặc định (enveloped, SHA-256, Exclusive C14N).</summary>
         public string Sign(byte[] xmlData, X509Certificate2 certificate)
-            => Sign(xmlData, certificate, (XmlSigOptions?)null);
+            => Sign(xmlData, certificate, null);
 
         /// <summary>Tao &lt;xades:QualifyingProperties Target="#Sig"&gt; chua xades:SignedProperties voi
         /// SigningTime (UTC) va SigningCertificate (CertDigest theo thuat toan digest + IssuerSerial RFC 2253 / so thap phan).</summary>

@@ -69,8 +69,7 @@ namespace MiriVo.Pki
                 byte[] signature = Convert.FromBase64String(signedHashBase64);
                 // Checks an RSA PKCS#1 v1.5 signature over the stored SHA-256 hash; malformed
                 // Base64, a certificate without an RSA key, or a mismatch all end in false.
-                bool verify = this.cert.GetRSAPublicKey()!.VerifyHash(_secondHash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                return verify;
+                return this.cert.GetRSAPublicKey()!.VerifyHash(_secondHash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
             catch (Exception ex)
             {
@@ -106,9 +105,8 @@ namespace MiriVo.Pki
             }
             string refValue = Convert.ToBase64String(hash);
 
-            string signMethod = "";
             // ToXmlString(false) exports only the public key parameters.
-            signMethod = cert.PublicKey.Key.ToXmlString(false);
+            string signMethod = cert.PublicKey.Key.ToXmlString(false);
 
             xmlNode = DsigSignature.CreateSignature(refValue, "", _signerCert, signMethod, "sigid", _referenceId);
             DsigSignature.AddSignatureNode(_doc, xmlNode, _parentNode);

@@ -97,7 +97,7 @@ class Program
         if (string.IsNullOrEmpty(config.AddSuffix))
             config.AddSuffix = "_signed";
 
-        Utils.CreateDefaultForlders();
+        Utils.CreateDefaultFolders();
 
         if (string.IsNullOrEmpty(config.SourcePath))
         {

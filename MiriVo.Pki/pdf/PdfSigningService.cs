@@ -72,13 +72,13 @@ namespace MiriVo.Pki.pdf
                         // Chứng thư của TSA nằm trong token: đưa vào tập dựng chuỗi và thêm
                         // chứng thư ký token vào danh sách cần xác minh.
                         List<X509Certificate> stampCerts =
-                            ((IEnumerable)pk.TimeStampToken.GetCertificates().EnumerateMatches(null))
+                            pk.TimeStampToken.GetCertificates().EnumerateMatches(null)
                             .Cast<X509Certificate>().ToList();
                         pool.AddRange(stampCerts);
                         // Matching on SignerID selects the certificate that signed the token; if
                         // none matches, the token's certificates are still added to the pool, but
                         // none is checked for revocation.
-                        X509Certificate stampSigner = ((IEnumerable)pk.TimeStampToken.GetCertificates().EnumerateMatches(pk.TimeStampToken.SignerID))
+                        X509Certificate stampSigner = pk.TimeStampToken.GetCertificates().EnumerateMatches(pk.TimeStampToken.SignerID)
                             .Cast<X509Certificate>().FirstOrDefault();
                         if (stampSigner != null)
                             own.Add(stampSigner);
@@ -165,12 +165,12 @@ namespace MiriVo.Pki.pdf
             // update and the new /DSS would not be linked.
             stamper.MarkUsed(catalog);
 
-            // dss0 is null when the document has no /DSS yet; CopyArray then returns empty arrays.
-            PdfDictionary dss0 = catalog.GetAsDict(PdfName.DSS);
-            PdfArray certs = CopyArray(dss0, PdfName.CERTS);
-            PdfArray ocsps = CopyArray(dss0, PdfName.OCSPS);
-            PdfArray crls = CopyArray(dss0, PdfName.CRLS);
-            PdfDictionary oldVri = dss0 != null ? dss0.GetAsDict(PdfName.VRI) : null;
+            // oldDss is null when the document has no /DSS yet; CopyArray then returns empty arrays.
+            PdfDictionary oldDss = catalog.GetAsDict(PdfName.DSS);
+            PdfArray certs = CopyArray(oldDss, PdfName.CERTS);
+            PdfArray ocsps = CopyArray(oldDss, PdfName.OCSPS);
+            PdfArray crls = CopyArray(oldDss, PdfName.CRLS);
+            PdfDictionary oldVri = oldDss != null ? oldDss.GetAsDict(PdfName.VRI) : null;
             // Copying keeps earlier /VRI entries; a later Put under the same key replaces that
             // entry.
             PdfDictionary vri = oldVri != null ? CopyDict(oldVri) : new PdfDictionary();
@@ -189,10 +189,10 @@ namespace MiriVo.Pki.pdf
                     return cached;
                 PdfStream stream = new PdfStream(bytes);
                 stream.FlateCompress();
-                PdfIndirectReference refr = writer.AddToBody(stream, false).IndirectReference;
-                refs[key] = refr;
-                target.Add(refr);
-                return refr;
+                PdfIndirectReference reference = writer.AddToBody(stream, false).IndirectReference;
+                refs[key] = reference;
+                target.Add(reference);
+                return reference;
             }
 
             // Filling the shared arrays first means the per-signature loop below only reuses
@@ -207,20 +207,20 @@ namespace MiriVo.Pki.pdf
             foreach ((PdfName hashKey, ValidationData data) in perSignature)
             {
                 PdfDictionary entry = new PdfDictionary();
-                PdfArray c1 = new PdfArray();
+                PdfArray vriCerts = new PdfArray();
                 foreach (X509Certificate c in data.Certificates)
-                    c1.Add(Stream(c.GetEncoded(), certs));
-                PdfArray o1 = new PdfArray();
+                    vriCerts.Add(Stream(c.GetEncoded(), certs));
+                PdfArray vriOcsps = new PdfArray();
                 foreach (byte[] b in data.OcspResponses)
-                    o1.Add(Stream(b, ocsps));
-                PdfArray r1 = new PdfArray();
+                    vriOcsps.Add(Stream(b, ocsps));
+                PdfArray vriCrls = new PdfArray();
                 foreach (byte[] b in data.Crls)
-                    r1.Add(Stream(b, crls));
+                    vriCrls.Add(Stream(b, crls));
                 // Empty per-signature arrays are left out of the /VRI entry instead of being
                 // written empty.
-                if (c1.Size > 0) entry.Put(PdfName.CERT, writer.AddToBody(c1, false).IndirectReference);
-                if (o1.Size > 0) entry.Put(PdfName.OCSP, writer.AddToBody(o1, false).IndirectReference);
-                if (r1.Size > 0) entry.Put(PdfName.CRL, writer.AddToBody(r1, false).IndirectReference);
+                if (vriCerts.Size > 0) entry.Put(PdfName.CERT, writer.AddToBody(vriCerts, false).IndirectReference);
+                if (vriOcsps.Size > 0) entry.Put(PdfName.OCSP, writer.AddToBody(vriOcsps, false).IndirectReference);
+                if (vriCrls.Size > 0) entry.Put(PdfName.CRL, writer.AddToBody(vriCrls, false).IndirectReference);
                 vri.Put(hashKey, writer.AddToBody(entry, false).IndirectReference);
             }
 
