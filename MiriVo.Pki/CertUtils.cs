@@ -286,7 +286,7 @@ namespace MiriVo.Pki
         /// certificate picker over every certificate in the personal store. Cancelling the picker
         /// gives an empty selection, and the method returns null.
         /// </summary>
-        public static X509Certificate2 SelectCertificate2(string serialNumber = null)
+        public static X509Certificate2 SelectCertificateWithPicker(string serialNumber = null)
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);

@@ -223,7 +223,7 @@ namespace MiriVo.Pki
         /// </summary>
         public static PDFSignatureAP GetPdfSigConfig(X509Certificate2 x509Cert)
         {
-            string jsonString = File.ReadAllText(Path.Combine(GetFolderConfig(),"signature-config.json"), Encoding.UTF8);
+            string jsonString = File.ReadAllText(Path.Combine(GetFolderConfig(), CONFIG_SIG_FILE), Encoding.UTF8);
             return PdfAutoSigner.MapJsonToSignatureAP(jsonString, x509Cert);
         }
 

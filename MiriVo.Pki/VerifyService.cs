@@ -19,6 +19,8 @@ using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 using System.Linq;
+using MiriVo.Pki.cms;
+using MiriVo.Pki.xml;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace MiriVo.Pki;
@@ -309,8 +311,8 @@ public static class VerifyService
         var nsManager = new XmlNamespaceManager(doc.NameTable);
         // The xades prefix is bound to the 1.3.2 namespace only, so XAdES elements in any other
         // namespace version are not found by the xades queries below.
-        nsManager.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
-        nsManager.AddNamespace("xades", "http://uri.etsi.org/01903/v1.3.2#");
+        nsManager.AddNamespace("ds", XadesBaseline.DsigNs);
+        nsManager.AddNamespace("xades", XadesBaseline.XadesNs);
         
         // Every ds:Signature anywhere in the document is checked, including nested ones, each
         // against the same loaded document.
@@ -411,8 +413,8 @@ public static class VerifyService
                     // A separate namespace manager with the same bindings is built for the
                     // timestamp lookups.
                     var tsNsMgr = new XmlNamespaceManager(doc.NameTable);
-                    tsNsMgr.AddNamespace("xades", "http://uri.etsi.org/01903/v1.3.2#");
-                    tsNsMgr.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
+                    tsNsMgr.AddNamespace("xades", XadesBaseline.XadesNs);
+                    tsNsMgr.AddNamespace("ds", XadesBaseline.DsigNs);
                     var sigTsNode = sigNode.SelectSingleNode(".//xades:SignatureTimeStamp", tsNsMgr);
                     // HasTimestamp is true whenever a SignatureTimeStamp element exists, even if
                     // it has no EncapsulatedTimeStamp or its token cannot be parsed; the timestamp
@@ -659,7 +661,7 @@ public static class VerifyService
         {
             var attrs = signer.UnsignedAttributes;
             if (attrs == null) return null;
-            var oid = new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.14");
+            var oid = new Org.BouncyCastle.Asn1.DerObjectIdentifier(CadesBaseline.SignatureTimeStampOid);
             var attr = attrs[oid];
             if (attr == null || attr.AttrValues.Count == 0) return null;
             return attr.AttrValues[0].ToAsn1Object().GetEncoded();

@@ -22,7 +22,7 @@ namespace MiriVo.Pki
 
         private static string MapC14n(string v) => v == "c14n"
             ? "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"
-            : "http://www.w3.org/2001/10/xml-exc-c14n#";
+            : XadesBaseline.ExcC14n;
 
         private static string MapSigMethod(string v) => v switch
         {
@@ -266,12 +266,12 @@ namespace MiriVo.Pki
                 xcd.AppendChild(xdv);
 
                 var xis = xmlDoc.CreateElement("xades", "IssuerSerial", XadesNs);
-                var xis1 = xmlDoc.CreateElement("ds", "X509IssuerName", DsigNs);
-                xis1.InnerText = xc.Issuer;
-                var xis2 = xmlDoc.CreateElement("ds", "X509SerialNumber", DsigNs);
-                xis2.InnerText = new System.Numerics.BigInteger(xc.GetSerialNumber(), isUnsigned: true, isBigEndian: false).ToString();
-                xis.AppendChild(xis1);
-                xis.AppendChild(xis2);
+                var xisName = xmlDoc.CreateElement("ds", "X509IssuerName", DsigNs);
+                xisName.InnerText = xc.Issuer;
+                var xisSerial = xmlDoc.CreateElement("ds", "X509SerialNumber", DsigNs);
+                xisSerial.InnerText = new System.Numerics.BigInteger(xc.GetSerialNumber(), isUnsigned: true, isBigEndian: false).ToString();
+                xis.AppendChild(xisName);
+                xis.AppendChild(xisSerial);
 
                 ref_.AppendChild(xcd);
                 ref_.AppendChild(xis);
