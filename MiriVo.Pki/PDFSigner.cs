@@ -9,7 +9,6 @@
  * in fields that each call overwrites.
  */
 using Org.BouncyCastle.X509;
-using pdfitool.text;
 using pdfitool.text.pdf;
 using pdfitool.text.pdf.security;
 using System;
@@ -18,7 +17,6 @@ using System.Security.Cryptography.X509Certificates;
 using MiriVo.Pki.ades;
 using MiriVo.Pki.pdf;
 using System.Linq;
-using pdfitool.text.exceptions;
 
 namespace MiriVo.Pki
 {
@@ -91,7 +89,7 @@ namespace MiriVo.Pki
             if (sigAP.Visible && needsImage)
             {
                 bool hasImage = false;
-                try { hasImage = sigAP.SigImage != null && sigAP.SigImage.Length > 0 && pdfitool.text.Image.GetInstance(sigAP.SigImage) != null; }
+                try { hasImage = sigAP.SigImage != null && sigAP.SigImage.Length > 0 && Image.GetInstance(sigAP.SigImage) != null; }
                 catch (Exception ex) { LogFactory.Error("Signature image could not be read: " + ex.Message); }
                 if (!hasImage)
                     throw new Exception("Kiểu hiển thị chữ ký có ảnh (\"Text + Ảnh\" hoặc \"Chỉ Ảnh\") nhưng chưa có ảnh chữ ký hợp lệ. Hãy chọn ảnh chữ ký hoặc đổi sang \"Chỉ Text\".");
@@ -602,7 +600,7 @@ namespace MiriVo.Pki
             {
                 // The CN is written back into the caller's options as SubjectDN, so the later call
                 // from SetSigText sees the same value.
-                pdfSigOptions.SubjectDN = CertificateInfo.GetSubjectFields(chain[0]).GetField("CN");
+                pdfSigOptions.SubjectDN = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
             }
 
             string sigText = "";
@@ -676,7 +674,7 @@ namespace MiriVo.Pki
             if (string.IsNullOrEmpty(sigText))
             {
                 // The fallback uses the signer certificate's CN and the same signedOn passed in.
-                string cn = CertificateInfo.GetSubjectFields(chain[0]).GetField("CN");
+                string cn = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
                 sigText = string.Format(SigTextFormat, cn, signedOn);
             }
 

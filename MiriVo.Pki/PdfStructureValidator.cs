@@ -76,7 +76,7 @@ namespace MiriVo.Pki
         /// </summary>
         public static PdfStructureValidationResult Validate(
             byte[] pdfBytes,
-            pdfitool.text.pdf.PdfReader reader)
+            PdfReader reader)
         {
             string? catalogVersion = null;
             try
@@ -84,7 +84,7 @@ namespace MiriVo.Pki
                 // Any exception while reading the catalog is swallowed, which leaves
                 // catalogVersion null so the header version alone decides the effective version.
                 catalogVersion = reader.Catalog?
-                    .GetAsName(pdfitool.text.pdf.PdfName.VERSION)?
+                    .GetAsName(PdfName.Version)?
                     .ToString();
             }
             catch

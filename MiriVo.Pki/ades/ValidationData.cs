@@ -229,7 +229,7 @@ namespace MiriVo.Pki.ades
 
         public byte[] GetOcspResponse(X509Certificate cert, X509Certificate issuer)
         {
-            string url = pdfitool.text.pdf.security.CertificateUtil.GetOCSPURL(cert);
+            string url = iTextSharp.text.pdf.security.CertificateUtil.GetOcspUrl(cert);
             // No OCSP URL in the certificate, or no response, gives null, which makes the
             // collector try CRLs.
             if (string.IsNullOrEmpty(url)) return null;
@@ -249,7 +249,7 @@ namespace MiriVo.Pki.ades
 
         public IList<byte[]> GetCrls(X509Certificate cert)
         {
-            string url = pdfitool.text.pdf.security.CertificateUtil.GetCRLURL(cert);
+            string url = iTextSharp.text.pdf.security.CertificateUtil.GetCrlUrl(cert);
             // No CRL URL gives an empty array and a null download gives an empty list, so callers
             // never receive null.
             return string.IsNullOrEmpty(url)

@@ -10,7 +10,6 @@
  */
 using System.Text;
 using ZalvaRia.Models;
-using pdfitool.text;
 using pdfitool.text.pdf;
 
 namespace ZalvaRia.Services;

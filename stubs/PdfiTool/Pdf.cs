@@ -1,6 +1,6 @@
 /*
- * Stand-in for the unserved `pdfitool` PDF library, pdfitool.text.pdf: the reader, the stamper
- * and the signature appearance hand on to iTextSharp.LGPLv2.Core. The appearance keeps the
+ * Stand-in for the unserved `pdfitool` PDF library, pdfitool.text.pdf: the stamper and the
+ * signature appearance hand on to iTextSharp.LGPLv2.Core. The appearance keeps the
  * pdfitool rendering settings (rendering mode, visible type, the per-page signature views) and
  * turns them into iTextSharp's own before the signature is written. The names that iTextSharp
  * lacks (the PAdES /DSS names, PdfPKCS7.IsTsp, PdfStamper.MarkUsed) are added as extensions.
@@ -9,21 +9,6 @@ using ITextPdf = iTextSharp.text.pdf;
 
 namespace pdfitool.text.pdf
 {
-    public class PdfReader : ITextPdf.PdfReader
-    {
-        public PdfReader(string filename) : base(filename) { }
-        public PdfReader(byte[] pdfIn) : base(pdfIn) { }
-        public PdfReader(Stream isp) : base(isp) { }
-    }
-
-    /// <summary>The PDF name constants that are reached through the full pdfitool name.</summary>
-    public class PdfName : ITextPdf.PdfName
-    {
-        public PdfName(string name) : base(name) { }
-
-        public static readonly ITextPdf.PdfName VERSION = ITextPdf.PdfName.Version;
-    }
-
     public class PdfStamper : IDisposable
     {
         public ITextPdf.PdfStamper Inner { get; }

@@ -1,8 +1,7 @@
 /*
  * Stand-in for the unserved `pdfitool` PDF library, pdfitool.text.pdf.security: detached PDF
  * signing through an external signature (handed on to iTextSharp.LGPLv2.Core's MakeSignature),
- * document timestamps, and the TSA, OCSP and CRL clients and certificate URL lookups, written on
- * BouncyCastle.
+ * document timestamps, and the TSA, OCSP and CRL clients, written on BouncyCastle.
  */
 using System.Net.Http.Headers;
 using Org.BouncyCastle.Asn1;
@@ -112,13 +111,6 @@ namespace pdfitool.text.pdf.security
         }
     }
 
-    public static class CertificateUtil
-    {
-        public static string GetOCSPURL(X509Certificate certificate) => iTextSharp.text.pdf.security.CertificateUtil.GetOcspUrl(certificate);
-
-        public static string GetCRLURL(X509Certificate certificate) => iTextSharp.text.pdf.security.CertificateUtil.GetCrlUrl(certificate);
-    }
-
     /// <summary>Asks an OCSP responder about a certificate and returns the BasicOCSPResponse DER, or null.</summary>
     public class OcspClientBouncyCastle
     {
@@ -129,7 +121,7 @@ namespace pdfitool.text.pdf.security
         public byte[] GetEncoded(X509Certificate checkCert, X509Certificate rootCert, string url)
         {
             if (checkCert == null || rootCert == null) return null;
-            url ??= CertificateUtil.GetOCSPURL(checkCert);
+            url ??= iTextSharp.text.pdf.security.CertificateUtil.GetOcspUrl(checkCert);
             if (string.IsNullOrEmpty(url)) return null;
 
             var generator = new OcspReqGenerator();
@@ -155,20 +147,11 @@ namespace pdfitool.text.pdf.security
 
         public ICollection<byte[]> GetEncoded(X509Certificate checkCert, string url)
         {
-            url ??= checkCert == null ? null : CertificateUtil.GetCRLURL(checkCert);
+            url ??= checkCert == null ? null : iTextSharp.text.pdf.security.CertificateUtil.GetCrlUrl(checkCert);
             if (string.IsNullOrEmpty(url)) return null;
             var bytes = Http.GetByteArrayAsync(url).GetAwaiter().GetResult();
             new X509CrlParser().ReadCrl(bytes);
             return new List<byte[]> { bytes };
         }
-    }
-}
-
-namespace pdfitool.text.pdf.security
-{
-    /// <summary>Reads the fields of a certificate's subject name (CN, O, ...).</summary>
-    public static class CertificateInfo
-    {
-        public static ITextPdf.PdfPkcs7.X509Name GetSubjectFields(X509Certificate cert) => ITextPdf.PdfPkcs7.GetSubjectFields(cert);
     }
 }

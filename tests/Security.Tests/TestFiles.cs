@@ -51,7 +51,7 @@ public static class TestFiles
     {
         using var cert = Hosts.Signer();
         var chain = new[] { new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(cert.RawData) };
-        var reader = new pdfitool.text.pdf.PdfReader(Pdf("Contract made on this machine"));
+        var reader = new iTextSharp.text.pdf.PdfReader(Pdf("Contract made on this machine"));
         using var os = new MemoryStream();
         var stamper = pdfitool.text.pdf.PdfStamper.CreateSignature(reader, os, '\0', null, false);
         var appearance = stamper.SignatureAppearance;
