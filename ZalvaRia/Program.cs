@@ -125,7 +125,7 @@ class Program
             //
             // Wildcards (0.0.0.0 / [::]) are rejected — exposing every interface
             // incl. public NICs is never intended for this use case.
-            string? extraListen = Environment.GetEnvironmentVariable("MIRIVO_EXTRA_LISTEN_ADDRESSES");
+            string? extraListen = Environment.GetEnvironmentVariable(DeploymentSecurity.ExtraListenEnvVar);
             foreach (var raw in (extraListen ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 if (IPAddress.TryParse(raw, out var ip)

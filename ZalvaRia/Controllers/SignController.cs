@@ -29,7 +29,7 @@ public class SignController : ControllerBase
 
         object result = request.Type.ToLowerInvariant() switch
         {
-            "signhash" or "singhash" => SigningService.singHash(request),
+            "signhash" or "singhash" => SigningService.signHash(request),
             "signcms" => SigningService.signCms(request),
             "signxml" => SigningService.signXml(request),
             "signpdf" => SigningService.signPdf(request),

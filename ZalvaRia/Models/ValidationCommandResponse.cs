@@ -26,7 +26,7 @@ public sealed class ValidationRevocationCheck
     /// good or revoked one.
     /// </summary>
     [JsonPropertyName("state")]
-    public string State { get; set; } = "INDETERMINATE";
+    public string State { get; set; } = ValidationStates.Indeterminate;
 
     [JsonPropertyName("reasonCode")]
     public string? ReasonCode { get; set; }
@@ -104,7 +104,7 @@ public sealed class ValidationTimestamp
     public string Type { get; set; } = "SIGNATURE_TIMESTAMP";
 
     [JsonPropertyName("status")]
-    public string Status { get; set; } = "INDETERMINATE";
+    public string Status { get; set; } = ValidationStates.Indeterminate;
 
     [JsonPropertyName("reasonCode")]
     public string? ReasonCode { get; set; }

@@ -226,8 +226,7 @@ public class ChainFixService
             using var resp = await _http.GetAsync(url);
             if (!resp.IsSuccessStatusCode) return null;
 
-            var bytes = await resp.Content.ReadAsByteArrayAsync();
-            return bytes;
+            return await resp.Content.ReadAsByteArrayAsync();
         }
         catch
         {

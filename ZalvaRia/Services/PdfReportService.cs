@@ -122,8 +122,8 @@ public static class PdfReportService
         // ---- Overall verdict -----------------------------------------------
         var verdictColor = report.Overall.State switch
         {
-            "PASS" => PassColor,
-            "FAIL" => FailColor,
+            ValidationStates.Pass => PassColor,
+            ValidationStates.Fail => FailColor,
             _ => IndeterminateColor
         };
         // Any state other than PASS or FAIL, including null and error states such as NO_SIGNATURE,
@@ -412,13 +412,13 @@ public static class PdfReportService
     private static string StateText(string? state) =>
         state switch
         {
-            "PASS" => "Hợp lệ (PASS)",
-            "FAIL" => "Không hợp lệ (FAIL)",
-            "INDETERMINATE" => "Chưa đủ thông tin để kết luận (INDETERMINATE)",
-            "NO_SIGNATURE" => "Không có chữ ký số (NO_SIGNATURE)",
-            "UNSUPPORTED_FORMAT" => "Định dạng chưa hỗ trợ (UNSUPPORTED_FORMAT)",
-            "MALFORMED_FILE" => "Tệp bị lỗi (MALFORMED_FILE)",
-            "VALIDATION_ERROR" => "Lỗi khi kiểm tra (VALIDATION_ERROR)",
+            ValidationStates.Pass => "Hợp lệ (PASS)",
+            ValidationStates.Fail => "Không hợp lệ (FAIL)",
+            ValidationStates.Indeterminate => "Chưa đủ thông tin để kết luận (INDETERMINATE)",
+            ValidationStates.NoSignature => "Không có chữ ký số (NO_SIGNATURE)",
+            ValidationStates.UnsupportedFormat => "Định dạng chưa hỗ trợ (UNSUPPORTED_FORMAT)",
+            ValidationStates.MalformedFile => "Tệp bị lỗi (MALFORMED_FILE)",
+            ValidationStates.ValidationError => "Lỗi khi kiểm tra (VALIDATION_ERROR)",
             _ => state ?? "-"
         };
 
@@ -429,9 +429,9 @@ public static class PdfReportService
     private static string RevocationStateText(string? state) =>
         state switch
         {
-            "PASS" => "Chưa bị thu hồi",
-            "FAIL" => "Đã bị thu hồi",
-            "INDETERMINATE" => "Chưa xác định được trạng thái thu hồi",
+            ValidationStates.Pass => "Chưa bị thu hồi",
+            ValidationStates.Fail => "Đã bị thu hồi",
+            ValidationStates.Indeterminate => "Chưa xác định được trạng thái thu hồi",
             _ => StateText(state)
         };
 

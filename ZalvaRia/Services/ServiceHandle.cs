@@ -537,14 +537,12 @@ namespace ZalvaRia.Services // Khai báo namespace
         {
             // Store operations get 20 s each and still take TokenGate, so they wait behind any
             // running scan.
-            var result = await WithTokenGate(() => RunAsync<MiriVo.Pki.cert.TokenStoreSync>("store-sync", null, TimeSpan.FromSeconds(20)));
-            return result;
+            return await WithTokenGate(() => RunAsync<MiriVo.Pki.cert.TokenStoreSync>("store-sync", null, TimeSpan.FromSeconds(20)));
         }
 
         public static async Task<(MiriVo.Pki.cert.TokenStoreDiscovery Value, string Error)> DiscoverTokenStoreAsync()
         {
-            var result = await WithTokenGate(() => RunAsync<MiriVo.Pki.cert.TokenStoreDiscovery>("store-bridge", null, TimeSpan.FromSeconds(20)));
-            return result;
+            return await WithTokenGate(() => RunAsync<MiriVo.Pki.cert.TokenStoreDiscovery>("store-bridge", null, TimeSpan.FromSeconds(20)));
         }
 
         public static async Task<(MiriVo.Pki.cert.TokenStoreInstallResult Value, string Error)> InstallTokenCertAsync(string thumbprint)
@@ -552,8 +550,7 @@ namespace ZalvaRia.Services // Khai báo namespace
             // Checked in the parent before any process starts, then uppercased so the child always
             // receives one form.
             if (!IsThumbprint(thumbprint)) return (null, "Thumbprint không hợp lệ.");
-            var result = await WithTokenGate(() => RunAsync<MiriVo.Pki.cert.TokenStoreInstallResult>("store-fix", thumbprint.ToUpperInvariant(), TimeSpan.FromSeconds(20)));
-            return result;
+            return await WithTokenGate(() => RunAsync<MiriVo.Pki.cert.TokenStoreInstallResult>("store-fix", thumbprint.ToUpperInvariant(), TimeSpan.FromSeconds(20)));
         }
 
         // Enumerate the Windows certificate store in an isolated, killable process

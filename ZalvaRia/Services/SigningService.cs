@@ -42,7 +42,7 @@ namespace ZalvaRia.Services
         /// Data must be the base64 of an already computed hash; the certificate is found by
         /// CertSerial before anything is signed.
         /// </summary>
-        public static SigningResponse singHash(SigningRequest request)
+        public static SigningResponse signHash(SigningRequest request)
         {
             try
             {
