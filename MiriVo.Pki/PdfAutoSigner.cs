@@ -368,7 +368,7 @@ namespace MiriVo.Pki
                     throw new Exception("Please select certificate!");
                 }
                 //check certificate before sign
-                if (CertUtils.checkCert(cert, info.IncludeRevocationStatus, out string errMessage) == -1)
+                if (CertUtils.checkCert(cert, info.IncludeRevocationStatus, out string errMessage) == CertUtils.ERROR)
                 {
                     throw new Exception(errMessage);
                 }

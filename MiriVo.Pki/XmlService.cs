@@ -30,7 +30,7 @@ public class XmlService
                            "Không tìm thấy chứng thư đã chọn trong kho chứng thư Windows (có thể USB token đã bị rút, " +
                            "hoặc chứng thư đã bị xoá). Hãy cắm lại token, bấm \"Làm mới\" danh sách chứng thư rồi chọn lại.");
 
-            if (CertUtils.checkCert(cert, IsLtv(options), out var checkError) == -1)
+            if (CertUtils.checkCert(cert, IsLtv(options), out var checkError) == CertUtils.ERROR)
                 throw new CertificateException(checkError);
 
             signedString = signer.Sign(rawData, cert, options);
@@ -46,7 +46,7 @@ public class XmlService
                     "Không tìm thấy chứng thư đã chọn trong kho chứng thư Windows (có thể USB token đã bị rút, " +
                     "hoặc chứng thư đã bị xoá). Hãy cắm lại token, bấm \"Làm mới\" danh sách chứng thư rồi chọn lại.");
 
-            if (CertUtils.checkCert(x509Cert, IsLtv(options), out var checkError) == -1)
+            if (CertUtils.checkCert(x509Cert, IsLtv(options), out var checkError) == CertUtils.ERROR)
                 throw new CertificateException(checkError);
 
             var hashSigner = new XmlHashSigner();

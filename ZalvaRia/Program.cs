@@ -87,8 +87,7 @@ class Program
         }
 
         // ─── MiriVo initialization ───────────────────────────────────
-        int port = 6688;
-        port = Utils.GetPortConfig();
+        int port = Utils.GetPortConfig();
 
         ProcessUtils.KillProcessByName("MiriVo-Api.exe");
         NetworkUtils.KillProcessOnPort(port);

@@ -39,7 +39,7 @@ namespace MiriVo.Pki.cms
 
                 // checkCert reports failure as -1 with a message, which is rethrown before any
                 // signing starts.
-                if (CertUtils.checkCert(cert, IsLtv(cmsOptions), out string errMsg) == -1)
+                if (CertUtils.checkCert(cert, IsLtv(cmsOptions), out string errMsg) == CertUtils.ERROR)
                 {
                     throw new CertificateException(errMsg);
                 }
@@ -65,7 +65,7 @@ namespace MiriVo.Pki.cms
                     throw new CertificateException("Không tìm thấy chứng thư đã chọn trong kho chứng thư Windows (có thể USB token đã bị rút, hoặc chứng thư đã bị xoá). Hãy cắm lại token, bấm \"Làm mới\" danh sách chứng thư rồi chọn lại.");
                 }
 
-                if (CertUtils.checkCert(cert, IsLtv(cmsOptions), out string errMsg) == -1)
+                if (CertUtils.checkCert(cert, IsLtv(cmsOptions), out string errMsg) == CertUtils.ERROR)
                 {
                     throw new CertificateException(errMsg);
                 }

@@ -338,9 +338,9 @@ namespace MiriVo.Pki.pdf
             }
 
             string err = null;
-            // Only -1 rejects the certificate; any other value lets signing continue.
+            // Only ERROR rejects the certificate; any other value lets signing continue.
             int iValid = CertUtils.checkCert(x509Cert, pdfSig.IncludeRevocationStatus, out err);
-            if (iValid == -1)
+            if (iValid == CertUtils.ERROR)
             {
                 throw new CertificateException(err);
             }
