@@ -413,22 +413,22 @@ namespace MiriVo.Pki
                         // Example: "1,3-5" gives [1, 3, 4, 5]. A reversed range such as "5-3" adds
                         // nothing, repeats are kept, and any bad number aborts the run with the
                         // message below.
-                        var arPage = info.PageNumber.Split(',');
-                        foreach (var itempage in arPage)
+                        var pageItems = info.PageNumber.Split(',');
+                        foreach (var pageItem in pageItems)
                         {
-                            if (itempage.Contains("-"))
+                            if (pageItem.Contains("-"))
                             {
-                                var arrangePage = itempage.Split("-");
-                                int start = int.Parse(arrangePage[0]);
-                                int end = int.Parse(arrangePage[1]);
-                                for (int vp = start; vp <= end; vp++)
+                                var rangeBounds = pageItem.Split("-");
+                                int start = int.Parse(rangeBounds[0]);
+                                int end = int.Parse(rangeBounds[1]);
+                                for (int pageNumber = start; pageNumber <= end; pageNumber++)
                                 {
-                                    sigPages.Add(vp);
+                                    sigPages.Add(pageNumber);
                                 }
                             }
                             else
                             {
-                                sigPages.Add(int.Parse(itempage));
+                                sigPages.Add(int.Parse(pageItem));
                             }
                         }
                     }
