@@ -17,8 +17,8 @@ namespace MiriVo.Pki
     public class XMLSigner
     {
         // XAdES namespace constants
-        private const string XadesNs = "http://uri.etsi.org/01903/v1.3.2#";
-        private const string DsigNs = "http://www.w3.org/2000/09/xmldsig#";
+        private const string XadesNs = XadesBaseline.XadesNs;
+        private const string DsigNs = XadesBaseline.DsigNs;
 
         private static string MapC14n(string v) => v == "c14n"
             ? "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"

@@ -10,7 +10,6 @@
  */
 #nullable disable
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
