@@ -33,8 +33,6 @@ fi
 
 # Stop servers of an earlier run, wherever it was started from.
 if [ -f "$DIR/pids" ]; then xargs -r kill < "$DIR/pids" 2>/dev/null || true; fi
-# Certificates an earlier run put into the user's store, whose CA this run replaces.
-if [ -f "$DIR/store-files" ]; then xargs -r rm -f < "$DIR/store-files" || true; fi
 pkill -f "http.server $HTTP_PORT " 2>/dev/null || true
 pkill -f "openssl ocsp -index .* -port $OCSP_PORT " 2>/dev/null || true
 pkill -f "tsa_server.py $PKI_ADDR $TSA_PORT " 2>/dev/null || true
@@ -157,10 +155,14 @@ cp ca.crt /usr/local/share/ca-certificates/mirivo-test-ca.crt && update-ca-certi
 # machine, so that the service started as the README says signs a hash and lists its certificates.
 MY="$HOME/.dotnet/corefx/cryptography/x509stores/my"
 mkdir -p -m 700 "$MY"
+# Test signers an earlier run put there, from this checkout or another, whose CA this run replaces:
+# they share the signer's serial number, so a lookup by serial could find one of them.
+for f in "$MY"/*.pfx; do
+  if [ -f "$f" ] && openssl pkcs12 -in "$f" -passin pass: -nokeys 2>/dev/null | grep -q "O = MiriVo Test"; then rm -f "$f"; fi
+done
 for n in signer chain; do
   tp=$(openssl x509 -in "$n.crt" -noout -fingerprint -sha1 | cut -d= -f2 | tr -d :)
   openssl pkcs12 -export -in "$n.crt" -inkey "$n.key" -out "$MY/$tp.pfx" -passout pass:
-  echo "$MY/$tp.pfx" >> store-files
 done
 
 # SoftHSM2 token with the signer's key and certificate.
