@@ -54,7 +54,7 @@ public class XmlService
             // afterwards.
             hashSigner.Init(rawData, x509Cert);
 
-            // Step 1: Get hash base64
+            // Get hash base64
             var dataToHash = hashSigner.GetDataToSign();
 
             var signer = new HashSigner();

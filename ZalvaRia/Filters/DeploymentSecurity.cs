@@ -7,7 +7,7 @@
 namespace ZalvaRia.Filters;
 
 /// <summary>
-/// P2.3: desktop vs server deployment posture. Server mode requires a strong internal API key
+/// Desktop vs server deployment posture. Server mode requires a strong internal API key
 /// and does not allow the signing API.
 /// </summary>
 public static class DeploymentSecurity
